@@ -1,0 +1,205 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Azure.Functions.Worker;
+using Microsoft.Extensions.Logging;
+using GARNODEXData;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Timers;
+using System.Threading.Tasks;
+
+namespace TelviNix
+{
+    public class ModelInVRamUpdate
+    {
+        public class CachedModelItem
+        {
+            public string   MachineName     { get; set; }
+            public DateTime ExpiryDateUTC   { get; set; }
+            public string   ModelName       { get; set; }
+            public long     SizeVRam        { get; set; }
+            public CachedModelItem(string machinename, DateTime expirydate, string modelname, long sizevram)
+            {
+                    MachineName     = machinename.ToLower();
+                    ExpiryDateUTC   = expirydate; 
+                    ModelName       = modelname.ToLower();
+                    SizeVRam        = sizevram;
+            }
+        }
+        public class CachedModels
+        {
+            private List<CachedModelItem> _cachedModelItems = new List<CachedModelItem>();
+            private readonly System.Timers.Timer _timerRemoveExpiredAndOtherMYCSClientsInVram;
+            private DateTime _lastCallToFindInVramModels = new DateTime(1969, 1, 23);
+
+            public CachedModels()
+            {
+                _timerRemoveExpiredAndOtherMYCSClientsInVram = new System.Timers.Timer(30000);      // Settle down - start with 30 seconds
+                _timerRemoveExpiredAndOtherMYCSClientsInVram.Elapsed += OnTimerElapsed;
+                _timerRemoveExpiredAndOtherMYCSClientsInVram.AutoReset = true;
+                _timerRemoveExpiredAndOtherMYCSClientsInVram.Start();
+            }
+
+            public void Add(CachedModelItem item)
+            {
+                _cachedModelItems.Add(item);
+            }
+
+            public List<string> GetModelsByMachine(string machinename)
+            {
+                List<string> models = new List<string>();
+
+                foreach (var item in _cachedModelItems)
+                {
+                    if (item.MachineName == machinename.ToLower())
+                    {
+                        models.Add(item.ModelName);
+                    }
+                }
+                return models;
+            }
+
+            public List<string> GetMachinesByModelName(string modelname)
+            {
+                List<string> machines = new List<string>();
+
+                foreach (var item in _cachedModelItems)
+                {
+                    if (item.ModelName == modelname.ToLower())
+                    {
+                        machines.Add(item.MachineName);
+                    }
+                }
+                return machines;
+            }
+
+            public void RemoveByMachineName(string machinename)
+            {
+                for (int i = _cachedModelItems.Count - 1; i >= 0; i--)
+                {
+                    if (_cachedModelItems[i].MachineName == machinename.ToLower())
+                    {
+                        _cachedModelItems.RemoveAt(i);
+                    }
+                }
+            }
+
+            public void RemoveExpiredItems()
+            {
+                DateTime currentDateTime = DateTime.Now;
+
+                _cachedModelItems = _cachedModelItems
+                    .Where(item => item.ExpiryDateUTC > currentDateTime)
+                    .ToList();
+            }
+
+            private void OnTimerElapsed(object sender, ElapsedEventArgs e)
+            {
+                RemoveExpiredItems();
+
+                string allowOtherMachines = System.Environment.MachineName;
+                if (_timerRemoveExpiredAndOtherMYCSClientsInVram.Interval == 30000) 
+                {
+                    allowOtherMachines = "None";
+                    _timerRemoveExpiredAndOtherMYCSClientsInVram.Interval = 60000;
+                }
+
+                CachedModelItem[] results = GARNODEXDataLayer.FindInVramModelsOnOtherGARNODEXSes(allowOtherMachines, _lastCallToFindInVramModels);
+                _lastCallToFindInVramModels = DateTime.Now; // Set here to track when was the last time it was queried.
+                if (results != null)
+                {
+                    foreach (CachedModelItem itemFromAnotherMachine in results)
+                    {
+                        Init.ModelsInCache.RemoveByMachineName(itemFromAnotherMachine.MachineName);
+                        Init.ModelsInCache.Add(itemFromAnotherMachine);
+                    }
+                }
+            }
+        }
+
+        private readonly ILogger<ModelInVRamUpdate> _logger;
+
+        public ModelInVRamUpdate(ILogger<ModelInVRamUpdate> logger)
+        {
+            _logger = logger;
+        }
+
+        [Function("ModelInVRamUpdate")]
+        public static async Task<IActionResult> RunAsync(
+            [HttpTrigger(AuthorizationLevel.Function, "post")] HttpRequest req)
+            {
+            ModelsInVRam_S modSent = new();
+            ModelsInVRam_R modRcvd = new();
+            string resp;    
+
+            try
+            {
+                string requestBody = await new StreamReader(req.Body).ReadToEndAsync();
+                var deserializedData = JsonConvert.DeserializeObject<ModelsInVRam_S>(requestBody);
+                if (deserializedData != null)
+                {
+                    modSent = deserializedData;
+                }
+                else
+                {
+                    throw new Exception("Deserialization returned null");
+                }
+
+                if ((modSent.MachineName != null) && (modSent.MachineName != ""))
+                {
+                    Console.WriteLine("ModelInVRamUpdate MachineName: " + modSent.MachineName);
+                }
+                else
+                {
+                    throw new Exception("MachineName is null or empty");
+                }
+
+                if (modSent.ModelsInVRamNow != null)
+                {
+                    string strListModels = JsonConvert.SerializeObject(modSent.ModelsInVRamNow);
+                    // Add an item to the cache (for faster lookup on 'ModelInVramQuery')
+                    // First remove any items in the cache from this MachineName
+                    Init.ModelsInCache.RemoveByMachineName(modSent.MachineName.ToLower());
+                    foreach (LoadedModelStats loadedModelStats in modSent.ModelsInVRamNow)
+                    {
+                        var cachedItem = new CachedModelItem(modSent.MachineName.ToLower(),
+                                            loadedModelStats.ExpiresAt,
+                                            loadedModelStats.ModelName,
+                                            loadedModelStats.SizeVram);
+                        Init.ModelsInCache.Add(cachedItem);
+                    }
+
+                    try
+                    {
+                        GARNODEXDataLayer.DeleteAndInsertVRamRecords(modSent.MachineName.ToLower(),
+                                                                strListModels,
+                                                                Environment.MachineName, 
+                                                                modSent.LatestModelExpiry);
+                    }
+                    catch (System.Exception e)
+                    {
+                        modRcvd.Status = "Error updating DB";
+                        resp = "Error updating DB: " + e.Message;
+                        return new OkObjectResult(JsonConvert.SerializeObject(modRcvd));
+                    }
+                }
+                modRcvd.Status = "OK"; 
+                resp = JsonConvert.SerializeObject(modRcvd);
+            }
+            catch (Exception e)
+            {
+                resp = "Exception: " + e.Message;
+                modRcvd.Status = "Exception";
+            }
+            finally
+            {
+                modRcvd.ClientTimeStamp = modSent.ClientTimeStamp; 
+                modRcvd.ServerTimeStamp = DateTime.UtcNow; 
+            }
+            return new OkObjectResult(resp);
+        }
+   }
+}
