@@ -10,6 +10,17 @@ using static TalvaRel.MemoryInfo;
 
 namespace TalvaRel
 {
+    public static class Utils
+    {
+        /// <summary>
+        /// Azure sets WEBSITE_INSTANCE_ID for a Functions app.
+        /// </summary>
+        public static bool IsRunningUnderAzure()
+        {
+            return !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WEBSITE_INSTANCE_ID"));
+        }
+    }
+
     public static class MemoryInfo
     {
         /// <summary>

@@ -77,7 +77,7 @@ public static class Api
     [Function("Api")]
     public static IActionResult Run([HttpTrigger(AuthorizationLevel.Function, "get", "post", Route = null)] HttpRequest req, ILogger log)
     {
-        string connectionString = GARNODEXData.GARNODEXDataLayer.ConnString;
+        string connectionString = GARNODEXDataLayer.ConnString;
 
         // Keyed by machine name, not Id, so rows for different machines sharing a name merge into
         // one entry and later rows overwrite earlier details.

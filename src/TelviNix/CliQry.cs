@@ -11,7 +11,6 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System.Net.NetworkInformation;
 using GARNODEXData;
-using GARNODEXDataLayer;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -174,10 +173,10 @@ namespace TelviNix
                         // Unlike the UtcNow used above, this uses local time, so startTime must
                         // have been taken with DateTime.Now. This line is recalculated for each
                         // tracked app, so the same DB rate repeats under every entry.
-                        TimeSpan diff3 = DateTime.Now - GARNODEXDataLayer.GARNODEXDataLayer.startTime;
+                        TimeSpan diff3 = DateTime.Now - GARNODEXDataLayer.startTime;
                         // Scales the call count to an hourly rate: 1,200 calls over 1,800 seconds
                         // gives 2,400.00/hour, which is 0.67/s.
-                        double callsperhour = GARNODEXDataLayer.GARNODEXDataLayer.NumCalls * (3600d / diff3.TotalSeconds);
+                        double callsperhour = GARNODEXDataLayer.NumCalls * (3600d / diff3.TotalSeconds);
                         responseMessage += " DBCalls/hour: " + callsperhour.ToString("###,##0.00") + " (" + (callsperhour / 3600d).ToString("###,##0.00") + "/s)";
                         responseMessage += "\n\n";
                     }
@@ -241,7 +240,9 @@ namespace TelviNix
             MachineName = MachineName.ToUpper();
             // A Hashtable indexer returns null for a missing key, and that is what the null check
             // below relies on.
-            List<MachineEvents>? me = (List<MachineEvents>)Init.MachineEvents[MachineName]; //extracting the TDC data as list from the HashTable
+            // AddEventToMachineEvHT keeps a machine's events as a JArray once it has one.
+            object events = Init.MachineEvents[MachineName];
+            List<MachineEvents>? me = events is Newtonsoft.Json.Linq.JArray eventArr ? eventArr.ToObject<List<MachineEvents>>() : (List<MachineEvents>)events; //extracting the TDC data as list from the HashTable
             if (me != null)
             {
                 responseMessage += "Machine: " + MachineName + "\n";

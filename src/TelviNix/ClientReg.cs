@@ -70,7 +70,7 @@ namespace TelviNix
                     + Convert.ToBase64String(Encoding.UTF8.GetBytes(newPC.ProcessorCount.ToString()))
                     + Convert.ToBase64String(Encoding.UTF8.GetBytes(newPC.ProcessorID));
 
-                GARNODEXData.GARNODEXDataLayer dbC = new GARNODEXDataLayer();
+                GARNODEXDataLayer dbC = new GARNODEXDataLayer();
                 if (dbC.FindMachineByID(newPC.ID) == null)
                 {
                     // Next() is called on both paths, so each registration advances the endpoint
@@ -99,7 +99,7 @@ namespace TelviNix
                 }
                 else
                 {
-                    GARNODEXData.GARNODEXDataLayer dbC1 = new GARNODEXDataLayer();
+                    GARNODEXDataLayer dbC1 = new GARNODEXDataLayer();
                     dbC1.UpdateMachineTimeStamp(newPC.ID);
                     dbC1.Close();
                     resp.SocketEndpoint = Init.WebSockEndPoints.Next();

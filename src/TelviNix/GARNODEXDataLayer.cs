@@ -1,4 +1,4 @@
-using ModelInVRamUpdate;
+using static TelviNix.ModelInVRamUpdate;
 using GARNODEXData;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -141,7 +141,7 @@ namespace TelviNix
                             // model name becomes "unknown" and a missing size becomes 0.
                             CachedModelItem cachedModelItem = new CachedModelItem(reader["MachineName"].ToString().ToLower(), DateTime.Parse(reader["LatestModelExpiry"].ToString()),
                                                                                     data[nameof(CachedModelItem.ModelName)]?.ToString().ToLower() ?? "unknown",
-                                                                                    data[nameof(CachedModelItem.SizeVram)]?.Value<long>() ?? 0);
+                                                                                    data[nameof(LoadedModelStats.SizeVram)]?.Value<long>() ?? 0);
                             items.Add(cachedModelItem);
                         }
                         catch (FormatException fe)
@@ -838,7 +838,7 @@ namespace TelviNix
             reg.CurrentMachineTime = (DateTime)outRow["CurrentMachineTime"];
             reg.RegClientTimeStamp = (DateTime)outRow["RegClientTimestamp"];
             reg.myAdapters = JsonConvert.DeserializeObject<List<NetAdapters>>((string)outRow["NetAdapters"]);
-            reg.myGraphicsCards = JsonConvert.DeserializeObject<List<VideoAdapters>>((string)outRow["VideoAdapters"]);
+            reg.myGraphicsCards = JsonConvert.DeserializeObject<List<GetActiveServers.VideoAdapters>>((string)outRow["VideoAdapters"]);
             reg.ListenSocketAddr = (string)outRow["ListenSocketAddr"];
             reg.WSConnected = (bool)outRow["WSConnected"];
             reg.OnACPower = (bool)outRow["OnACPower"];

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.AspNetCore.Mvc;
-using GARNODEXLog;
 using System.Threading;
 using System.Threading.Tasks;
 

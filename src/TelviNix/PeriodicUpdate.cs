@@ -60,6 +60,8 @@ namespace TelviNix
 
         public static void AddEventToMachineEvHT(Hashtable machineEvents, string MachineName, string strEventDesc, DateTime eventTm)
         {
+            // CliQry looks machines up by the upper-cased name.
+            MachineName = MachineName.ToUpper();
             if (!machineEvents.ContainsKey(MachineName))
             {
                 machineEvents.Add(MachineName, new List<MachineEvents>());
@@ -106,6 +108,8 @@ namespace TelviNix
         public static void AddRuntimeRecToMachineHT(Dictionary<string, List<ClientRuntimePerformance>> machineHash, string MachineName, ClientRuntimePerformance RuntimeData)
         {
             ICollection _icollection = machineHash as ICollection;
+            // CliQry looks machines up by the upper-cased name.
+            MachineName = MachineName.ToUpper();
             if (machineHash != null)
             {
                 if (!machineHash.ContainsKey(MachineName))

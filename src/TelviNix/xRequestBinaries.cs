@@ -27,7 +27,7 @@ namespace TelviNix
             {
                 string requestBody = await new StreamReader(req.Body).ReadToEndAsync();
                 xReqBinSent = JsonConvert.DeserializeObject<xRequestBinaries_S>(requestBody);
-                string appBins = gMasterAppCache + "\\" + xReqBinSent.AppBinariesNeeded;
+                string appBins = Path.Combine(gMasterAppCache, xReqBinSent.AppBinariesNeeded);
                 if (File.Exists(appBins))
                 {
                     BinaryReader binReader = new BinaryReader(new FileStream(appBins, FileMode.Open, FileAccess.Read));
