@@ -53,5 +53,64 @@ namespace TelviNix.Tests
         {
             return (string)Assert.IsType<OkObjectResult>(result).Value;
         }
+
+        /// <summary>
+        /// What a function wrote straight to the response.
+        /// </summary>
+        public static string Written(HttpRequest req)
+        {
+            var body = (MemoryStream)req.HttpContext.Response.Body;
+            return Encoding.UTF8.GetString(body.ToArray());
+        }
+
+        public static object Scalar(string sql, params (string Name, object Value)[] parameters)
+        {
+            using var conn = new System.Data.SqlClient.SqlConnection(GARNODEXDataLayer.ConnString);
+            conn.Open();
+            var cmd = new System.Data.SqlClient.SqlCommand(sql, conn);
+            foreach (var (name, value) in parameters)
+            {
+                cmd.Parameters.AddWithValue(name, value);
+            }
+            return cmd.ExecuteScalar();
+        }
+
+        public static string NewModule()
+        {
+            string module = "mod" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            Scalar("INSERT INTO RegisteredModules (ModuleBinaryFileName) VALUES (@name)", ("@name", module + ".e.1"));
+            return module;
+        }
+
+        public static GARNODEXData.cRegistration_S NewPc(string module = null, string json = null)
+        {
+            return new GARNODEXData.cRegistration_S
+            {
+                MachineName = "pc-" + Guid.NewGuid().ToString("N").Substring(0, 10), ClientPid = 4321, PhysicalRam = 16_000_000_000,
+                ProcessorArch = "x64", ProcessorCount = 8, ProcessorID = "BFEBFBFF000906EA", ClientVersion = "2.1.0.2025-03-01",
+                OSVer = "Windows 11", IPHostname = "host", IPAddresses = new[] { "10.1.2.3" }, Timezone = "UTC", SystemCalcCapability = 50000,
+                OnACPower = true, RegClientTimeStamp = DateTime.UtcNow, CurrentMachineTime = DateTime.Now,
+                ModulesInfo = module == null ? new List<GARNODEXData.cModule>() : new List<GARNODEXData.cModule>
+                {
+                    new GARNODEXData.cModule { ModuleGroupName = module.ToUpper() + ".E.1", AvModuleExecutionTime = 1.5, JsonBlob = json, JsonValidationParam = 1 }
+                }
+            };
+        }
+
+        public static async Task<GARNODEXData.cRegistration_R> Register(GARNODEXData.cRegistration_S pc)
+        {
+            string reply = Text(await ClientReg.Run(Request("POST", Newtonsoft.Json.JsonConvert.SerializeObject(pc)), null));
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<GARNODEXData.cRegistration_R>(reply);
+        }
+
+        /// <summary>
+        /// Connects a registered PC the way its connection server does.
+        /// </summary>
+        public static void Connect(int id)
+        {
+            var db = new GARNODEXDataLayer();
+            db.UpdateMachineWSConnection(id, "127.0.0.1:50000", 4321);
+            db.Close();
+        }
     }
 }
