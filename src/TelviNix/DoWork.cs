@@ -1018,6 +1018,8 @@ namespace TelviNix
 
                 // Let's figure out which of these servters are a candidate
                 MarkPCRecsForComponentRouteInMem(xc, ModuleBinaryName, CandidatePCs);
+                Init.LastModule = ModuleBinaryName;
+                Init.LastSetOfCandidatePCs = CandidatePCs;
 
                 // Should we route to a GPU equipped PC that has the module in cache?
                 if ((xc.Hints & ExecutionHints.GPUDependent) > 0)

@@ -61,7 +61,7 @@ namespace TelviNix.Tests
             }
         }
 
-        private static cPeriodReg_S Report(string uniqueId, string machine, string module)
+        internal static cPeriodReg_S Report(string uniqueId, string machine, string module)
         {
             return new cPeriodReg_S
             {
