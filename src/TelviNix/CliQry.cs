@@ -265,7 +265,7 @@ namespace TelviNix
             if (MachineName != null)
             {
                 MachineName = MachineName.ToUpper();
-                List<ClientRuntimePerformance> me = (List<ClientRuntimePerformance>)Init.MachineRuntimeStats[MachineName];
+                List<ClientRuntimePerformance> me = (List<ClientRuntimePerformance>)Init.MachineRuntimeStats.GetValueOrDefault(MachineName);
                 if (me != null)
                 {
                     // The header lists three columns, but each row writes a fourth,

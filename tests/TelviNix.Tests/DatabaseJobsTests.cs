@@ -61,6 +61,27 @@ namespace TelviNix.Tests
             }
         }
 
+        [Fact]
+        public async Task ClientReg_hands_out_the_connection_servers_in_turn()
+        {
+            Harness.Start();
+            var configured = Init.WebSockEndPoints;
+            Init.WebSockEndPoints = new WebSocketEndpointManager("conns-a:7443, conns-b:7443");
+            try
+            {
+                var endpoints = new List<string>();
+                for (int i = 0; i < 3; i++)
+                {
+                    endpoints.Add((await Harness.Register(Harness.NewPc())).SocketEndpoint);
+                }
+                Assert.Equal(new[] { "conns-a:7443", "conns-b:7443", "conns-a:7443" }, endpoints);
+            }
+            finally
+            {
+                Init.WebSockEndPoints = configured;
+            }
+        }
+
         internal static cPeriodReg_S Report(string uniqueId, string machine, string module)
         {
             return new cPeriodReg_S

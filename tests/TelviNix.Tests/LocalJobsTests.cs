@@ -57,10 +57,10 @@ namespace TelviNix.Tests
         }
 
         [Fact]
-        public async Task CliQry_unknown_machine_events_give_empty_object()
+        public async Task CliQry_gives_an_empty_object_for_an_unknown_machine()
         {
-            string report = Harness.Text(await CliQry.Run(Harness.Request("GET", "", "?Machine=nobody&Evt=true"), null));
-            Assert.Equal("{}", report);
+            Assert.Equal("{}", Harness.Text(await CliQry.Run(Harness.Request("GET", "", "?Machine=nobody&Evt=true"), null)));
+            Assert.Equal("{}", Harness.Text(await CliQry.Run(Harness.Request("GET", "", "?Machine=nobody"), null)));
         }
 
         [Fact]
