@@ -6,6 +6,8 @@
 set -euo pipefail
 dir="$(cd "$(dirname "$0")" && pwd)/certs"
 trusted=/usr/local/share/ca-certificates/garnodexconns-localhost.crt
+command -v openssl >/dev/null || apt-get install -y -q openssl >/dev/null
+command -v update-ca-certificates >/dev/null || apt-get install -y -q ca-certificates >/dev/null
 mkdir -p "$dir"
 if [ ! -f "$dir/cert.pem" ] || [ ! -f "$dir/key.pem" ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost" \
