@@ -212,6 +212,22 @@ namespace TelviNix.Tests
         }
 
         [Fact]
+        public void The_model_cache_timer_takes_in_models_other_servers_hold()
+        {
+            Harness.Start();
+            string machine = "other-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string models = JsonConvert.SerializeObject(new[] { new LoadedModelStats { ModelName = "Phi3", SizeVram = 1000, ExpiresAt = DateTime.Now.AddHours(1) } });
+            GARNODEXDataLayer.DeleteAndInsertVRamRecords(machine, models, "other-server", DateTime.Now.AddHours(1));
+
+            // The timer first fires 30 s after the start, then every minute.
+            for (int i = 0; i < 700 && !Init.ModelsInCache.GetModelsByMachine(machine).Contains("phi3"); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Contains("phi3", Init.ModelsInCache.GetModelsByMachine(machine));
+        }
+
+        [Fact]
         public async Task Session_cleanup_and_the_start_disconnect_stale_PCs()
         {
             var stale = await Harness.Register(Harness.NewPc());
