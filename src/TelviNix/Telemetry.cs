@@ -33,7 +33,7 @@ namespace TelviNix
             _records.Enqueue(record);
         }
 
-        public static void Flush()
+        private static void Flush()
         {
             while (_records.TryDequeue(out object record))
             {

@@ -20,11 +20,7 @@ namespace TelviNix.Tests
         public ConnsFixture()
         {
             Harness.Start();
-            string root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "start.sh")))
-            {
-                root = Path.GetDirectoryName(root);
-            }
+            string root = Harness.RepoRoot();
             Run(root, "bash", "stubs/GARNODEXConns/setup-cert.sh");
             Run(root, "dotnet", "build -v q -nologo -c Release stubs/GARNODEXConns");
 
@@ -36,11 +32,7 @@ namespace TelviNix.Tests
             {
                 WorkingDirectory = root, RedirectStandardOutput = true, RedirectStandardError = true
             };
-            _conns = Process.Start(info);
-            _conns.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _conns.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _conns.BeginOutputReadLine();
-            _conns.BeginErrorReadLine();
+            _conns = Harness.Launch(info, _output);
             Assert.True(WaitFor("GARNODEXConns stand-in on"), Output);
         }
 

@@ -38,6 +38,32 @@ namespace TelviNix.Tests
             }
         }
 
+        /// <summary>
+        /// The repository's root, the folder that holds start.sh.
+        /// </summary>
+        public static string RepoRoot()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "start.sh")))
+            {
+                root = Path.GetDirectoryName(root);
+            }
+            return root;
+        }
+
+        /// <summary>
+        /// Starts a program, gathering what it prints into output.
+        /// </summary>
+        public static System.Diagnostics.Process Launch(System.Diagnostics.ProcessStartInfo info, StringBuilder output)
+        {
+            var process = System.Diagnostics.Process.Start(info);
+            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
         public static HttpRequest Request(string method, string body = "", string query = "")
         {
             Start();

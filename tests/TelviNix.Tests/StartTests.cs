@@ -11,24 +11,14 @@ namespace TelviNix.Tests
     {
         private static Process Start(StringBuilder output, string port, params string[] settings)
         {
-            string root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "start.sh")))
-            {
-                root = Path.GetDirectoryName(root);
-            }
-            var info = new ProcessStartInfo("bash") { WorkingDirectory = root, RedirectStandardOutput = true, RedirectStandardError = true };
+            var info = new ProcessStartInfo("bash") { WorkingDirectory = Harness.RepoRoot(), RedirectStandardOutput = true, RedirectStandardError = true };
             info.ArgumentList.Add("start.sh");
             foreach (string setting in settings)
             {
                 info.ArgumentList.Add(setting);
             }
             info.Environment["PORT"] = port;
-            var process = Process.Start(info);
-            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            return process;
+            return Harness.Launch(info, output);
         }
 
         [Fact]
