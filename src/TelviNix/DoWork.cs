@@ -74,7 +74,7 @@ namespace TelviNix
                 }
 
                 CallGARNODEX_R s = new();
-                cAppTracking Track = null;
+                cAppTracking Track = AppTrackingRegistration(c);
 
                 // We recieved a request so increment are atomic counter
                 Interlocked.Increment(ref Init.NumCalls);
@@ -425,6 +425,9 @@ namespace TelviNix
                 xr.InternalTelContext.Point_11 = s.ServerTimeStamp;
             }
 
+            if (s.EndOfResponse)
+                AppTrackingFinalization(SelectedPC, Track, xr, intRoundTripStart, intRoundTripStop);
+
             // Handle asynchronous execution and indicate via the InputParms.
             if (s.EndOfResponse)
                 if ((xr.Hints & ExecutionHints.Async) > 0)
@@ -574,6 +577,7 @@ namespace TelviNix
         static private string NoClientFoundCleanUp(cAppTracking Track)
         {
             string respMessage = "No PCs available";
+            AppTrackingNoMachine(Track);
 
             // Console Log
             Console.WriteLine("Client not found");

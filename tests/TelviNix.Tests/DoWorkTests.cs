@@ -84,6 +84,7 @@ namespace TelviNix.Tests
             Assert.Contains(pc.Reply.UniqueID + "Proc: 8 61000 33.5", tuning);
             string tracking = Harness.Text(await CliQry.Run(Harness.Request("GET", "", "?AppTrack=true"), null));
             Assert.Matches(@"ReqReceived:[1-9]", tracking);
+            Assert.Contains($"{pc.Module}.e.1; Calls:1; OK:1;", tracking);
         }
 
         [Fact]
@@ -100,6 +101,8 @@ namespace TelviNix.Tests
 
             await RefreshCache();
             Assert.Equal("No PCs available", Assert.IsType<NotFoundObjectResult>((await Call(CallOf(module))).Result).Value);
+            string tracking = Harness.Text(await CliQry.Run(Harness.Request("GET", "", "?AppTrack=true"), null));
+            Assert.Matches($@"(?m)^{module}\.e\.1; [^\n]*; SendError:1\(", tracking);
         }
 
         [Fact]
