@@ -86,7 +86,7 @@ class Program
         GARNODEXData.GARNODEXGlobals.gGARNODEXConnsEndpoints = ConnsEndPoint;
 
         // Log the parsed parameters for debugging
-        Console.WriteLine($"Gateway: {GARNODEXData.GARNODEXGlobals.gGARNODEXGatewayDomain}:{gConfigProvider}");
+        Console.WriteLine($"Gateway: {GARNODEXData.GARNODEXGlobals.gGARNODEXGatewayDomain}:{GARNODEXData.GARNODEXGlobals.gGARNODEXGatewayPort}");
         Console.WriteLine("Conns:   " + GARNODEXData.GARNODEXGlobals.gGARNODEXConnsEndpoints + ":" + ConnsEndPoint);
 
            Init.Go(configuration);

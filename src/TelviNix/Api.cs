@@ -162,10 +162,12 @@ public static class Api
                             {
                                 foreach (var model in modelsArray)
                                 {
-                                    // A model entry without a "name" property makes model["name"]
-                                    // null and throws NullReferenceException, which the
-                                    // JsonException handler does not catch.
-                                    var modelName = model["name"].ToString();
+                                    // A model entry without a "name" property is skipped.
+                                    var modelName = model["name"]?.ToString();
+                                    if (modelName == null)
+                                    {
+                                        continue;
+                                    }
                                     machineToUniqueIdsMap[machineName].ModelsSet.Add(modelName);
                                     allUniqueModels.Add(modelName);  // Adding to global unique model set
                                 }

@@ -33,6 +33,7 @@ namespace TelviNix
 
             cRegistration_R resp=new cRegistration_R();
             resp.ReqStatus = "Error";
+            GARNODEXDataLayer dbC = null;
             try
             {
                 string requestBody = await new StreamReader(req.Body).ReadToEndAsync();
@@ -70,7 +71,7 @@ namespace TelviNix
                     + Convert.ToBase64String(Encoding.UTF8.GetBytes(newPC.ProcessorCount.ToString()))
                     + Convert.ToBase64String(Encoding.UTF8.GetBytes(newPC.ProcessorID));
 
-                GARNODEXDataLayer dbC = new GARNODEXDataLayer();
+                dbC = new GARNODEXDataLayer();
                 if (dbC.FindMachineByID(newPC.ID) == null)
                 {
                     // Next() is called on both paths, so each registration advances the endpoint
@@ -108,17 +109,20 @@ namespace TelviNix
                     resp.ReqStatus = "OK";
                 }
 
-                dbC.Close();
-
 
                 resp.ID = newPC.ID;
                 resp.ClientTimeStamp = newPC.RegClientTimeStamp;
                 resp.ServerTimeStamp = DateTime.UtcNow;
                 
             }
-            catch
+            catch (Exception e)
             {
+                Console.WriteLine("ClientReg: " + e.Message);
                 return new OkObjectResult("Exception");
+            }
+            finally
+            {
+                dbC?.Close();
             }
 
             string respBody;

@@ -77,9 +77,10 @@ namespace TelviNix
                     FileDownloadName = fileName
                 };
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return new ObjectResult("Error processing request: " + ex.Message)
+                // The exception's message names the server path, so it is not sent.
+                return new ObjectResult("Error processing request.")
                 {
                     StatusCode = 500
                 };

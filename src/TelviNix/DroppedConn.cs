@@ -20,6 +20,7 @@ namespace TelviNix
             string responseBody = "";
             var data = new GARNODEXData.xDroppedConns_S();
             var rData = new GARNODEXData.xDroppedConns_R();
+            GARNODEXDataLayer myclient = null;
 
             try
             {
@@ -31,11 +32,9 @@ namespace TelviNix
                 // holds a connection the store already marks dropped.
                 Init.MYCSCache.Delete(data.DroppedConnections);
 
-                GARNODEXDataLayer myclient = new GARNODEXDataLayer();
+                myclient = new GARNODEXDataLayer();
 
                 myclient.MarkDroppedConns( data.DroppedConnections! );
-
-                myclient.Close();
 
                 rData.ReqStatus        = "OK";
                 rData.xCliTimeStamp    = data.xCliTimeStamp;
@@ -49,6 +48,10 @@ namespace TelviNix
                 // not JSON.
                 responseBody       = "Exception: " + ex.Message;
                 rData.ReqStatus    = "Exception";
+            }
+            finally
+            {
+                myclient?.Close();
             }
 
             return new OkObjectResult(responseBody);

@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Text.Json;
 
 namespace TelviNix
@@ -128,21 +129,22 @@ namespace TelviNix
                     {
                         try
                         {
-                            // Only the first element of the ModelDataJson array is used; an empty
-                            // array makes the indexer throw, which the outer catch turns into a
-                            // null result for the whole call.
-                            var token = JArray.Parse(reader["ModelDataJson"].ToString())?[0];
-                            if (token == null)
+                            // Every element of the ModelDataJson array becomes one item; an empty
+                            // array gives none.
+                            foreach (var token in JArray.Parse(reader["ModelDataJson"].ToString()))
                             {
-                                throw new Exception("Invalid JSON format");
+                                if (token == null)
+                                {
+                                    throw new Exception("Invalid JSON format");
+                                }
+                                JToken? data = token;
+                                // Machine and model names are lower-cased for comparison. A missing
+                                // model name becomes "unknown" and a missing size becomes 0.
+                                CachedModelItem cachedModelItem = new CachedModelItem(reader["MachineName"].ToString().ToLower(), DateTime.Parse(reader["LatestModelExpiry"].ToString()),
+                                                                                        data[nameof(CachedModelItem.ModelName)]?.ToString().ToLower() ?? "unknown",
+                                                                                        data[nameof(LoadedModelStats.SizeVram)]?.Value<long>() ?? 0);
+                                items.Add(cachedModelItem);
                             }
-                            JToken? data = token;
-                            // Machine and model names are lower-cased for comparison. A missing
-                            // model name becomes "unknown" and a missing size becomes 0.
-                            CachedModelItem cachedModelItem = new CachedModelItem(reader["MachineName"].ToString().ToLower(), DateTime.Parse(reader["LatestModelExpiry"].ToString()),
-                                                                                    data[nameof(CachedModelItem.ModelName)]?.ToString().ToLower() ?? "unknown",
-                                                                                    data[nameof(LoadedModelStats.SizeVram)]?.Value<long>() ?? 0);
-                            items.Add(cachedModelItem);
                         }
                         catch (FormatException fe)
                         {
@@ -395,7 +397,7 @@ namespace TelviNix
                 oCmd.Parameters.Add(new SqlParameter("@SearchModelName", Model));
 
                 NumCalls++;
-                SqlDataReader rdr = oCmd.ExecuteReader();
+                using SqlDataReader rdr = oCmd.ExecuteReader();
                 // HasRows stays true for the whole result set, so the loop actually ends when
                 // ReadMachineRow returns null after the last row.
                 while (rdr.HasRows)
@@ -430,7 +432,7 @@ namespace TelviNix
 
                     NumCalls++;
 
-                    SqlDataReader rdr5 = oCmd5.ExecuteReader();
+                    using SqlDataReader rdr5 = oCmd5.ExecuteReader();
 
                     reg.ModulesInfo = ReadMachineModules(rdr5);
 
@@ -467,7 +469,7 @@ namespace TelviNix
                 oCmd.Parameters.Add(new SqlParameter("@Type", CliType.ToString()));
 
                 NumCalls++;
-                SqlDataReader rdr = oCmd.ExecuteReader();
+                using SqlDataReader rdr = oCmd.ExecuteReader();
                 // The loop ends when ReadMachineRow finds no further row, not through HasRows.
                 while (rdr.HasRows)
                 {
@@ -499,7 +501,7 @@ namespace TelviNix
                     oCmd5.Parameters.Add(new SqlParameter("@MachineName", reg.MachineName));
 
                     NumCalls++;
-                    SqlDataReader rdr5 = oCmd5.ExecuteReader();
+                    using SqlDataReader rdr5 = oCmd5.ExecuteReader();
 
                     reg.ModulesInfo = ReadMachineModules(rdr5);
 
@@ -533,7 +535,7 @@ namespace TelviNix
                 oCmd.Parameters.Add(new SqlParameter("@Zombie", fZombie));
 
                 NumCalls++;
-                SqlDataReader rdr = oCmd.ExecuteReader();
+                using SqlDataReader rdr = oCmd.ExecuteReader();
                 // The loop ends when ReadMachineRow finds no further row, not through HasRows.
                 while (rdr.HasRows)
                 {
@@ -564,20 +566,23 @@ namespace TelviNix
                     oCmd5.Parameters.Add(new SqlParameter("@MachineName", reg.MachineName));
 
                     NumCalls++;
-                    SqlDataReader rdr5 = oCmd5.ExecuteReader();
+                    using SqlDataReader rdr5 = oCmd5.ExecuteReader();
 
                     reg.ModulesInfo = ReadMachineModules(rdr5);
 
                     rdr5.Close();
                 }
             }
+            // A failure is passed on, so a partial list is never taken as complete.
             catch (SqlException sqlEx)
             {
                 Console.WriteLine(sqlEx.Message);
+                throw;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                throw;
             }
 
 
@@ -589,6 +594,7 @@ namespace TelviNix
         {
             cRegistration_S? retMachine = null;
 
+            SqlDataReader? rdr = null;
             try
             {
                 SqlCommand oCmd = new SqlCommand("spFindMachine", conn);
@@ -596,7 +602,7 @@ namespace TelviNix
                 oCmd.Parameters.Add(new SqlParameter("@MachineName", MachineName));
 
                 NumCalls++;
-                SqlDataReader rdr = oCmd.ExecuteReader();
+                rdr = oCmd.ExecuteReader();
                 // Only the first row is read; any further rows from spFindMachine are ignored.
                 if (rdr.HasRows)
                 {
@@ -638,6 +644,11 @@ namespace TelviNix
             {
                 Console.WriteLine(e.Message);
             }
+            finally
+            {
+                // A row that fails to map leaves the reader open on this connection otherwise.
+                rdr?.Close();
+            }
 
             return retMachine; ;
         } // cRegistration? FindMachine(string MachineName)
@@ -647,6 +658,7 @@ namespace TelviNix
         {
             cRegistration_S? retMachine = null;
 
+            SqlDataReader? rdr = null;
             try
             {
                 SqlCommand oCmd = new SqlCommand("spFindMachineByIndx", conn);
@@ -655,7 +667,7 @@ namespace TelviNix
                 oCmd.Parameters.Add(new SqlParameter("@WSConnected", Connected));
 
                 NumCalls++;
-                SqlDataReader rdr = oCmd.ExecuteReader();
+                rdr = oCmd.ExecuteReader();
                 if (rdr.HasRows)
                 {
                     retMachine = ReadMachineRow(rdr);
@@ -693,6 +705,11 @@ namespace TelviNix
             {
                 Console.WriteLine(e.Message);
             }
+            finally
+            {
+                // A row that fails to map leaves the reader open on this connection otherwise.
+                rdr?.Close();
+            }
 
             return retMachine;
         }
@@ -702,6 +719,7 @@ namespace TelviNix
         {
             cRegistration_S? retMachine = null;
 
+            SqlDataReader? rdr = null;
             try
             {
                 SqlCommand oCmd = new SqlCommand("spFindMachineByID", conn);
@@ -709,7 +727,7 @@ namespace TelviNix
                 oCmd.Parameters.Add(new SqlParameter("@ID", ID));
 
                 NumCalls++;
-                SqlDataReader rdr = oCmd.ExecuteReader();
+                rdr = oCmd.ExecuteReader();
                 if (rdr.HasRows)
                 {
                     retMachine = ReadMachineRow(rdr);
@@ -744,6 +762,11 @@ namespace TelviNix
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+            }
+            finally
+            {
+                // A row that fails to map leaves the reader open on this connection otherwise.
+                rdr?.Close();
             }
 
             return retMachine;
@@ -1338,8 +1361,8 @@ namespace TelviNix
 
                 SqlCommand oCmd2 = new SqlCommand("INSERT INTO MODULESONMACHINES (MachineID, ModuleID, AvModuleExecutionTime, StDevModuleExecutionTime, AvModuleProcessorTime, AvModuleRamUseWS, AvModuleRamUsePB ) OUTPUT inserted.Id VALUES('" +
                                                                                                             idInsert.ToString() + "','" + ID.ToString() + "','" +
-                                                                                                            mod.AvModuleExecutionTime.ToString() + "','" +
-                                                                                                            mod.StDevModuleExecutionTime.ToString() + "','" + mod.AvModuleProcessorTm.ToString() + "','" +
+                                                                                                            mod.AvModuleExecutionTime.ToString(CultureInfo.InvariantCulture) + "','" +
+                                                                                                            mod.StDevModuleExecutionTime.ToString(CultureInfo.InvariantCulture) + "','" + mod.AvModuleProcessorTm.ToString(CultureInfo.InvariantCulture) + "','" +
                                                                                                             mod.AvModuleRamUseWS.ToString() + "','" + mod.AvModuleRamUsePB.ToString() + "')", conn);
                 oCmd2.UpdatedRowSource = UpdateRowSource.OutputParameters;
 
@@ -1359,9 +1382,9 @@ namespace TelviNix
             }
 
             // Module reference is already existing, need to update it with some new data
-            SqlCommand oCmd5 = new SqlCommand("UPDATE MODULESONMACHINES SET AvModuleExecutionTime = " + mod.AvModuleExecutionTime.ToString() +
-                                                                          ",StDevModuleExecutionTime = " + mod.StDevModuleExecutionTime.ToString() +
-                                                                          ",AvModuleProcessorTime = " + mod.AvModuleProcessorTm.ToString() +
+            SqlCommand oCmd5 = new SqlCommand("UPDATE MODULESONMACHINES SET AvModuleExecutionTime = " + mod.AvModuleExecutionTime.ToString(CultureInfo.InvariantCulture) +
+                                                                          ",StDevModuleExecutionTime = " + mod.StDevModuleExecutionTime.ToString(CultureInfo.InvariantCulture) +
+                                                                          ",AvModuleProcessorTime = " + mod.AvModuleProcessorTm.ToString(CultureInfo.InvariantCulture) +
                                                                           ",AvModuleRamUseWS = " + mod.AvModuleRamUseWS.ToString() +
                                                                           ",AvModuleRamUsePB = " + mod.AvModuleRamUsePB.ToString() +
                                                  " WHERE Id = " + momInsert.ToString(), conn);
@@ -1573,7 +1596,7 @@ namespace TelviNix
             if (mod?.JsonBlob != null)
             {
                 // A JSON string that stays invalid after correction comes back as null and is then
-                // written as the parameter value.
+                // written as NULL.
                 string correctedJson = CorrectJsonString(mod.JsonBlob);
 
                 command = new SqlCommand(@"UPDATE [MYCS].[dbo].[ModulesOnMachines]
@@ -1582,7 +1605,7 @@ namespace TelviNix
                          WHERE [Id] = @Id", conn);
 
                 command.Parameters.AddWithValue("@Id", momInsert);
-                command.Parameters.AddWithValue("@JsonBlobContext", correctedJson);
+                command.Parameters.AddWithValue("@JsonBlobContext", (object)correctedJson ?? DBNull.Value);
                 command.Parameters.AddWithValue("@JsonValidationParm", mod.JsonValidationParam);
 
                 // Zero affected rows means no ModulesOnMachines row has id momInsert.

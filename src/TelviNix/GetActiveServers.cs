@@ -30,9 +30,15 @@ namespace TelviNix
 
             GARNODEXDataLayer myclient     = new GARNODEXDataLayer();
 
-           List<GARNODEXData.cRegistration_S>? AllMachines = myclient.GetAllMachines(false);
-
-           myclient.Close();
+           List<GARNODEXData.cRegistration_S>? AllMachines;
+           try
+           {
+               AllMachines = myclient.GetAllMachines(false);
+           }
+           finally
+           {
+               myclient.Close();
+           }
 
             // Reversing before a full shuffle does not change the resulting distribution.
             AllMachines.Reverse();        // Want to show machines in a random order

@@ -23,6 +23,7 @@ namespace TelviNix
                         cImmediateChange_R resp = new cImmediateChange_R();
                         string result;
                         resp.ReqStatus = "Error";
+                        GARNODEXDataLayer MYCS = null;
                         try
                         {
                             // The whole body is read as JSON; if it is empty or null, the
@@ -31,7 +32,7 @@ namespace TelviNix
                             var bodyString = await new StreamReader(req.Body).ReadToEndAsync();
                             var body = JsonConvert.DeserializeObject<cImmediateChange_S>(bodyString);
 
-                    GARNODEXDataLayer MYCS = new GARNODEXDataLayer();
+                    MYCS = new GARNODEXDataLayer();
 
                     // The machine must already be registered under this UniqueIndx; otherwise the
                     // status is "Not found" and nothing is written.
@@ -46,7 +47,6 @@ namespace TelviNix
                     else
                         resp.ReqStatus = "Not found";
 
-                    MYCS.Close();
                     // The client's timestamp is echoed back with the server UTC time, so the
                     // client can measure round trip and clock offset.
                     resp.ClientTimeStamp = body.ClientTimeStamp;
@@ -60,6 +60,10 @@ namespace TelviNix
                         catch (Exception e)
                         {
                             result = e.Message;
+                        }
+                        finally
+                        {
+                            MYCS?.Close();
                         }
                         // Errors still return HTTP 200; the body then holds only the exception
                         // message instead of the JSON response.

@@ -35,11 +35,8 @@ namespace TelviNix
                     TelemetryProcessor.PreProcessTelemetryAsync(xReqCancelRcvd.DeepCopy(), Init.ConfigKey);
                 });
                 oTeleThread.Start();
-                Thread oSendCancelThread = new Thread(() =>
-                {
-                    SendCancelToGARNODEXConns(xReqCancelRcvd, requestBody);
-                });
-                oSendCancelThread.Start();
+                // A failure to forward is reported instead of OK.
+                await SendCancelToGARNODEXConns(xReqCancelRcvd, requestBody);
                 xReqCancelResp.ReqStatus = "OK";
                 xReqCancelResp.ClientTimeStamp = xReqCancelRcvd.ClientTimeStamp;  //Used for telemetry
                 xReqCancelResp.ServerTimeStamp = DateTime.UtcNow;  //Used for telemetry
@@ -60,6 +57,11 @@ namespace TelviNix
             using var client = new HttpClient();
             client.Timeout = TimeSpan.FromSeconds(60);
 
+            // Only the configured connection servers are sent a cancel.
+            if (!Init.WebSockEndPoints.GetEndpoints().Contains(xReqCancelRcvd.ConnectionInstance, StringComparer.OrdinalIgnoreCase))
+            {
+                throw new ArgumentException("Unknown connection instance " + xReqCancelRcvd.ConnectionInstance);
+            }
             string url = "https://" + xReqCancelRcvd.ConnectionInstance + "/api/CancelRequest";
             using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
             using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);

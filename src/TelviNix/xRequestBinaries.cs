@@ -27,10 +27,11 @@ namespace TelviNix
             {
                 string requestBody = await new StreamReader(req.Body).ReadToEndAsync();
                 xReqBinSent = JsonConvert.DeserializeObject<xRequestBinaries_S>(requestBody);
-                string appBins = Path.Combine(gMasterAppCache, xReqBinSent.AppBinariesNeeded);
-                if (File.Exists(appBins))
+                string appBins = Path.GetFullPath(Path.Combine(gMasterAppCache, xReqBinSent.AppBinariesNeeded));
+                // Only files inside the master app cache are served.
+                if (appBins.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(gMasterAppCache)) + Path.DirectorySeparatorChar) && File.Exists(appBins))
                 {
-                    BinaryReader binReader = new BinaryReader(new FileStream(appBins, FileMode.Open, FileAccess.Read));
+                    using BinaryReader binReader = new BinaryReader(new FileStream(appBins, FileMode.Open, FileAccess.Read));
                     long numOfBytes = new FileInfo(appBins).Length;
                     xReqBinRcvd.Binaries = binReader.ReadBytes((int)numOfBytes);
                     xReqBinRcvd.ReqStatus = "OK";

@@ -139,7 +139,7 @@ namespace TelviNix.Tests
         public async Task GetActiveServers_and_Api_report_connected_PCs()
         {
             string module = Harness.NewModule();
-            var pc = Harness.NewPc(module, "{\"models\":[{\"name\":\"mistral-7b\"},{\"name\":\"llama3\"}]}");
+            var pc = Harness.NewPc(module, "{\"models\":[{\"name\":\"mistral-7b\"},{\"size\":\"3\"},{\"name\":\"llama3\"}]}");
             var reg = await Harness.Register(pc);
             Harness.Connect(reg.ID);
 
@@ -152,6 +152,7 @@ namespace TelviNix.Tests
             string api = Harness.Text(Api.Run(Harness.Request("GET"), null));
             Assert.Contains("Machine Name: " + pc.MachineName + "\n", api);
             Assert.Contains("  - mistral-7b\n", api);
+            Assert.Contains("  - llama3\n", api);
         }
 
         [Fact]

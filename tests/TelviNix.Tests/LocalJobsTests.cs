@@ -165,6 +165,22 @@ namespace TelviNix.Tests
             Assert.Equal("Missing data for PUT.", Assert.IsType<BadRequestObjectResult>(await Blob(new { Action = "put", Id = "x" })).Value);
             Assert.Equal("Invalid JSON format.", Assert.IsType<BadRequestObjectResult>(await BlobStore.Run(Harness.Request("POST", "not json"), NullLogger.Instance)).Value);
             Assert.IsType<BadRequestObjectResult>(await DownloadFile.Run(Harness.Request("GET", "", "?id=a*")));
+
+            // Before any blob is stored the folder is missing: 500, and the server path is not sent.
+            var download = Harness.Request("GET", "", "?id=a");
+            string cwd = Directory.GetCurrentDirectory();
+            string empty = Directory.CreateTempSubdirectory().FullName;
+            Directory.SetCurrentDirectory(empty);
+            try
+            {
+                var failed = Assert.IsType<ObjectResult>(await DownloadFile.Run(download));
+                Assert.Equal(500, failed.StatusCode);
+                Assert.DoesNotContain(empty, (string)failed.Value);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+            }
         }
 
         [Fact]
