@@ -35,9 +35,17 @@ namespace TelviNix
             bool AppTracking = Convert.ToBoolean(req.Query["AppTrack"]);
 
             string responseMessage = "";
-            // The body is read and parsed on every call, but respData is not used anywhere below.
+            // The body is read and parsed on every call, but respData is not used anywhere below,
+            // so a body that is not JSON is ignored.
             string requestBody = await new StreamReader(req.Body).ReadToEndAsync();
-            Object respData = Newtonsoft.Json.JsonConvert.DeserializeObject(requestBody); //reading the response data my microservice client sent me .
+            Object respData = null;
+            try
+            {
+                respData = Newtonsoft.Json.JsonConvert.DeserializeObject(requestBody); //reading the response data my microservice client sent me .
+            }
+            catch (JsonException)
+            {
+            }
 
             if (ShowEvents == true)
             {
@@ -199,11 +207,10 @@ namespace TelviNix
             var candidateList = Init.MYCSCache.GetDict().Values.Where((regentry) => regentry.ModulesInfo.Any((p) => p.ModuleGroupName.ToLower() == Module.ToLower()) && regentry.OutstandingCalls < MaxOutstandingRequests+1); //collect the list of machines that are candidates for allocation
             Dictionary<string, double>? outdict = new Dictionary<string, double>();
 
-            // Take caps the machines before the module filter runs, and no ordering is applied, so
-            // which NumToReturn machines come back depends on the cache's enumeration order. Add
-            // throws if one machine lists the same module name twice under a case-insensitive
-            // match.
-            foreach (var me in candidateList.Take(NumToReturn))
+            // The machines are ordered by their fastest execution time of the module before Take
+            // keeps NumToReturn of them. Add throws if one machine lists the same module name
+            // twice under a case-insensitive match.
+            foreach (var me in candidateList.OrderBy(pc => pc.ModulesInfo.Where(p => p.ModuleGroupName.ToLower() == Module.ToLower()).Min(p => p.AvModuleExecutionTime)).Take(NumToReturn))
                 foreach (var x in me.ModulesInfo.OrderBy(p => p.AvModuleExecutionTime))
                     if (x.ModuleGroupName.ToLower() == Module.ToLower())
                         outdict.Add(me.UniqueIndx, x.AvModuleExecutionTime);
@@ -253,7 +260,7 @@ namespace TelviNix
                 }
             }
             else
-                responseMessage = "{}";
+                responseMessage += "{}";
 
             return responseMessage;
         }

@@ -409,7 +409,10 @@ namespace TelviNix
         static private async Task<string> WriteResponseChunkAsync(HttpRequest req, CallGARNODEX_S InternalCall, CallGARNODEX_S c, CallGARNODEX_R s, cRegistration_S SelectedPC, cAppTracking Track, cExecuteResponse xr, DateTime intRoundTripStart)
         {
             // Increment the calls in cache on the node (Finished with this endpoint and getting ready to renter the sproc back to the client.
-            SelectedPC.CallsInCache++;
+            lock (SelectedPC)
+            {
+                SelectedPC.CallsInCache++;
+            }
 
             // Round trip time from perspective of TelviNix
             var intRoundTripStop = DateTime.Now;
@@ -497,7 +500,7 @@ namespace TelviNix
                 return;
             }
 
-            foreach (cModule entry in SelectedPC.ModulesInfo)
+            foreach (cModule entry in SelectedPC.ModulesInfo ?? new List<cModule>())
             {
                 if (entry.ModuleGroupName.ToLower() == ModGroupName.ToLower())
                 {
@@ -750,8 +753,11 @@ namespace TelviNix
                 try
                 {
                     // Track Pending Works Counts
-                    SelectedPC.WorkitemsAssigned++;
-                    SelectedPC.OutstandingCalls++;
+                    lock (SelectedPC)
+                    {
+                        SelectedPC.WorkitemsAssigned++;
+                        SelectedPC.OutstandingCalls++;
+                    }
                     SelectedPC.LastRequestTime = DateTime.Now;
                     // Send the request and stream the response using ResponseHeadersRead
                     using (var response = await HttpClientFactory.Instance.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
@@ -799,8 +805,10 @@ namespace TelviNix
                                             s.wsError = xr.wsError;
                                         }
 
-                                        // Process and write response
-                                        await WriteResponseChunkAsync(req, InternalCall?.AggregatedCall, c, s, SelectedPC, Track, xr, intRoundTripStart);
+                                        // Process and write response; a lost client's last line is not written when
+                                        // DoWork routes the call to another PC.
+                                        if (!(xr.EndOfResponse && (xr.ReturnCode == -1010 || xr.ReturnCode == -1011) && c.DbgForceClient == null))
+                                            await WriteResponseChunkAsync(req, InternalCall?.AggregatedCall, c, s, SelectedPC, Track, xr, intRoundTripStart);
                                         if (InternalCall != null)
                                         {
                                             InternalCall.AddResponse(s);
@@ -847,8 +855,11 @@ namespace TelviNix
                 }
                 finally
                 {
-                    SelectedPC.OutstandingCalls--;
-                    SelectedPC.WorkitemsReturned++;
+                    lock (SelectedPC)
+                    {
+                        SelectedPC.OutstandingCalls--;
+                        SelectedPC.WorkitemsReturned++;
+                    }
                 }
             }
         }
@@ -1226,9 +1237,9 @@ namespace TelviNix
                     xc.InternalTelContext.OKToRouteToFoundPC = SelectedPC.TmpOKToRouteTo;
 
             var TimeSpanTillLastConnection = DateTime.Now - SelectedPC.LastRequestTime;
-            var millsecondsTimeSpanTillLastConnection = (int)TimeSpanTillLastConnection.TotalMilliseconds;
+            var millsecondsTimeSpanTillLastConnection = TimeSpanTillLastConnection.TotalMilliseconds;
             if (Math.Abs(millsecondsTimeSpanTillLastConnection) < Environment.TickCount64)
-                xc.InternalTelContext.MillsecondsSinceLastCall = millsecondsTimeSpanTillLastConnection;
+                xc.InternalTelContext.MillsecondsSinceLastCall = (int)millsecondsTimeSpanTillLastConnection;
                 }
             }
             return null;

@@ -268,8 +268,11 @@ namespace TelviNix
             {
                 if (xc != null && xc.InputParms != null && xc.InputParms.Length > 0)
                 {
-                    // now augment with a model name
-                    cd.Augment(ModuleBinaryName, "Model", xc.InputParms[0]);
+                    // now augment with a model name, under the same lock as Populate
+                    lock (cd)
+                    {
+                        cd.Augment(ModuleBinaryName, "Model", xc.InputParms[0]);
+                    }
                 }
                 else
                     Serilog.Log.Error("Unexpected lack of input param");
@@ -396,7 +399,10 @@ namespace TelviNix
                     GARNODEXDataLayer mycs = new GARNODEXDataLayer();
                     List<cRegistration_S> p1 = mycs.GetMachinesWithModel(Environment.MachineName, 80, Value);
                     mycs.Close();
-                    UpdatePCCache(PCCache, p1, true);
+                    lock (PCCache)
+                    {
+                        UpdatePCCache(PCCache, p1, true);
+                    }
                 }
                 // Always returns false, whether or not anything was added.
                 return false;
@@ -540,7 +546,8 @@ namespace TelviNix
                                         var modelsContainer = JsonConvert.DeserializeObject<ModelsContainer>(module.JsonBlob);
                                         if (modelsContainer?.Models != null)
                                         {
-                                            foreach (var model in modelsContainer.Models)
+                                            // An entry without a name is skipped.
+                                            foreach (var model in modelsContainer.Models.Where(m => m.Name != null))
                                             {
                                                 Augmentations.AddData("Model", model.Name);
                                             }
@@ -621,10 +628,13 @@ namespace TelviNix
             {
                 int NumClients = PCCache.Count;
                 int NumBusyClients = 0;
-                foreach (KeyValuePair<string, cRegistration_S> p in PCCache)
+                lock (PCCache)
                 {
-                    if (p.Value.OutstandingCalls >= 1)
-                        NumBusyClients++;
+                    foreach (KeyValuePair<string, cRegistration_S> p in PCCache)
+                    {
+                        if (p.Value.OutstandingCalls >= 1)
+                            NumBusyClients++;
+                    }
                 }
                 // With an empty cache this is 0/0, which gives NaN; the comparison is then false,
                 // so an empty cache does not count as under 25% busy.
@@ -660,9 +670,13 @@ namespace TelviNix
             public List<cRegistration_S> GetMachines()
             {
                 List<cRegistration_S> Result = new List<cRegistration_S>();
-                foreach (KeyValuePair<string, cRegistration_S> kv in PCCache)
+                // Populate and Augment update the dictionary under the same lock.
+                lock (PCCache)
                 {
-                    Result.Add(kv.Value);
+                    foreach (KeyValuePair<string, cRegistration_S> kv in PCCache)
+                    {
+                        Result.Add(kv.Value);
+                    }
                 }
                 return Result;
             }
@@ -670,16 +684,19 @@ namespace TelviNix
             public cRegistration_S? FindMachineInCache(string MachineName)
             {
                 cRegistration_S? orig = null;
-                foreach (KeyValuePair<string, cRegistration_S> kv in PCCache)
+                lock (PCCache)
                 {
-                    // Names are compared without regard to case; when several entries share a
-                    // name, the one with the fewest outstanding calls wins.
-                    if (kv.Value.MachineName.ToLower() == MachineName.ToLower())
+                    foreach (KeyValuePair<string, cRegistration_S> kv in PCCache)
                     {
-                        if (orig == null)
-                            orig = kv.Value;
-                        else if (orig.OutstandingCalls > kv.Value.OutstandingCalls)
-                            orig = kv.Value; // choose one with fewer active calls
+                        // Names are compared without regard to case; when several entries share a
+                        // name, the one with the fewest outstanding calls wins.
+                        if (kv.Value.MachineName.ToLower() == MachineName.ToLower())
+                        {
+                            if (orig == null)
+                                orig = kv.Value;
+                            else if (orig.OutstandingCalls > kv.Value.OutstandingCalls)
+                                orig = kv.Value; // choose one with fewer active calls
+                        }
                     }
                 }
                 return orig;
@@ -687,10 +704,13 @@ namespace TelviNix
 
             public void Delete(List<string> UniqueIndxes)
             {
-                foreach (string UniqueIndx in UniqueIndxes)
+                lock (PCCache)
                 {
-                    if (PCCache.ContainsKey(UniqueIndx))
-                        PCCache.Remove(UniqueIndx);
+                    foreach (string UniqueIndx in UniqueIndxes)
+                    {
+                        if (PCCache.ContainsKey(UniqueIndx))
+                            PCCache.Remove(UniqueIndx);
+                    }
                 }
             }
 
@@ -804,9 +824,7 @@ namespace TelviNix
             }
             public void Reset()
             {
-                // Reset sets the size to 60, below the minimum, and Increment then steps it up
-                // from 60 by 40.
-                iSize = 60;
+                iSize = minCursor;
             }
             public int Get()
             {

@@ -32,6 +32,8 @@ namespace TelviNix
         public class CachedModels
         {
             private List<CachedModelItem> _cachedModelItems = new List<CachedModelItem>();
+            // The timer and the requests change the list on different threads.
+            private readonly object _lock = new object();
             private readonly System.Timers.Timer _timerRemoveExpiredAndOtherMYCSClientsInVram;
             private DateTime _lastCallToFindInVramModels = new DateTime(1969, 1, 23);
 
@@ -45,18 +47,24 @@ namespace TelviNix
 
             public void Add(CachedModelItem item)
             {
-                _cachedModelItems.Add(item);
+                lock (_lock)
+                {
+                    _cachedModelItems.Add(item);
+                }
             }
 
             public List<string> GetModelsByMachine(string machinename)
             {
                 List<string> models = new List<string>();
 
-                foreach (var item in _cachedModelItems)
+                lock (_lock)
                 {
-                    if (item.MachineName == machinename.ToLower())
+                    foreach (var item in _cachedModelItems)
                     {
-                        models.Add(item.ModelName);
+                        if (item.MachineName == machinename.ToLower())
+                        {
+                            models.Add(item.ModelName);
+                        }
                     }
                 }
                 return models;
@@ -66,11 +74,14 @@ namespace TelviNix
             {
                 List<string> machines = new List<string>();
 
-                foreach (var item in _cachedModelItems)
+                lock (_lock)
                 {
-                    if (item.ModelName == modelname.ToLower())
+                    foreach (var item in _cachedModelItems)
                     {
-                        machines.Add(item.MachineName);
+                        if (item.ModelName == modelname.ToLower())
+                        {
+                            machines.Add(item.MachineName);
+                        }
                     }
                 }
                 return machines;
@@ -78,11 +89,14 @@ namespace TelviNix
 
             public void RemoveByMachineName(string machinename)
             {
-                for (int i = _cachedModelItems.Count - 1; i >= 0; i--)
+                lock (_lock)
                 {
-                    if (_cachedModelItems[i].MachineName == machinename.ToLower())
+                    for (int i = _cachedModelItems.Count - 1; i >= 0; i--)
                     {
-                        _cachedModelItems.RemoveAt(i);
+                        if (_cachedModelItems[i].MachineName == machinename.ToLower())
+                        {
+                            _cachedModelItems.RemoveAt(i);
+                        }
                     }
                 }
             }
@@ -91,9 +105,12 @@ namespace TelviNix
             {
                 DateTime currentDateTime = DateTime.Now;
 
-                _cachedModelItems = _cachedModelItems
-                    .Where(item => item.ExpiryDateUTC > currentDateTime)
-                    .ToList();
+                lock (_lock)
+                {
+                    _cachedModelItems = _cachedModelItems
+                        .Where(item => item.ExpiryDateUTC > currentDateTime)
+                        .ToList();
+                }
             }
 
             private void OnTimerElapsed(object sender, ElapsedEventArgs e)
@@ -111,9 +128,13 @@ namespace TelviNix
                 _lastCallToFindInVramModels = DateTime.Now; // Set here to track when was the last time it was queried.
                 if (results != null)
                 {
+                    // A machine's earlier models are removed once, before the first of its new ones
+                    // is added.
+                    var refreshedMachines = new HashSet<string>();
                     foreach (CachedModelItem itemFromAnotherMachine in results)
                     {
-                        Init.ModelsInCache.RemoveByMachineName(itemFromAnotherMachine.MachineName);
+                        if (refreshedMachines.Add(itemFromAnotherMachine.MachineName))
+                            Init.ModelsInCache.RemoveByMachineName(itemFromAnotherMachine.MachineName);
                         Init.ModelsInCache.Add(itemFromAnotherMachine);
                     }
                 }
@@ -156,6 +177,8 @@ namespace TelviNix
                 {
                     throw new Exception("MachineName is null or empty");
                 }
+                modRcvd.ClientTimeStamp = modSent.ClientTimeStamp;
+                modRcvd.ServerTimeStamp = DateTime.UtcNow;
 
                 if (modSent.ModelsInVRamNow != null)
                 {
@@ -193,11 +216,6 @@ namespace TelviNix
             {
                 resp = "Exception: " + e.Message;
                 modRcvd.Status = "Exception";
-            }
-            finally
-            {
-                modRcvd.ClientTimeStamp = modSent.ClientTimeStamp; 
-                modRcvd.ServerTimeStamp = DateTime.UtcNow; 
             }
             return new OkObjectResult(resp);
         }

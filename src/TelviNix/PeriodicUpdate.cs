@@ -23,12 +23,13 @@ namespace TelviNix
         {
             Dictionary<string, List<ClientRuntimePerformance>> machineHash = Init.MachineRuntimeStats;
             var resp = new cPeriodReg_R { ReqStatus = "Error" };
+            GARNODEXDataLayer garnoDexDataLayer = null;
             try
             {
                 string requestBody = await new StreamReader(req.Body).ReadToEndAsync();
 
                 cPeriodReg_S? receivedData = JsonConvert.DeserializeObject<cPeriodReg_S>(requestBody);
-                GARNODEXDataLayer garnoDexDataLayer = new GARNODEXDataLayer();
+                garnoDexDataLayer = new GARNODEXDataLayer();
                 if (garnoDexDataLayer.FindMachineByIndx(receivedData.UniqueID, true) != null)
                 {
                     if (!garnoDexDataLayer.Connected())
@@ -45,14 +46,16 @@ namespace TelviNix
                     resp.ReqStatus = "Not found";
                 }
 
-                garnoDexDataLayer.Close();
-
                 resp.ClientTimeStamp = receivedData.ClientTimeStamp; //Used for telemetry
                 resp.ServerTimeStamp = DateTime.UtcNow; //Used for telemetry
             }
             catch
             {
                 return new OkObjectResult("Exception");
+            }
+            finally
+            {
+                garnoDexDataLayer?.Close();
             }
 
             return new OkObjectResult(JsonConvert.SerializeObject(resp));
@@ -62,45 +65,50 @@ namespace TelviNix
         {
             // CliQry looks machines up by the upper-cased name.
             MachineName = MachineName.ToUpper();
-            if (!machineEvents.ContainsKey(MachineName))
+            // Events of one machine are read, changed and written back as a whole, so concurrent
+            // registrations take the table's lock.
+            lock (machineEvents.SyncRoot)
             {
-                machineEvents.Add(MachineName, new List<MachineEvents>());
-            }
-
-            if (strEventDesc != null)
-            {
-                try
+                if (!machineEvents.ContainsKey(MachineName))
                 {
-                    // Ensure machineEvents[MachineName] is a JArray
-                    if (!(machineEvents[MachineName] is JArray eventArr))
-                    {
-                        eventArr = new JArray();
-                        machineEvents[MachineName] = eventArr;
-                    }
-
-                    // Convert JArray to List<Dictionary<string, object>>
-                    var eventsList = eventArr.ToObject<List<Dictionary<string, object>>>();
-                    if (eventsList.Count >= 30)
-                    {
-                        eventsList.RemoveAt(0); // Remove the oldest event if limit is exceeded
-                    }
-
-                    // Create a new dictionary for the event
-                    var newEvent = new Dictionary<string, object>
-                    {
-                        { "EventDesc", strEventDesc },
-                        { "TimeStamp", eventTm }
-                    };
-
-                    // Add the new event to the list
-                    eventsList.Add(newEvent);
-
-                    // Update machineEvents[MachineName] with the modified list
-                    machineEvents[MachineName] = JArray.FromObject(eventsList);
+                    machineEvents.Add(MachineName, new List<MachineEvents>());
                 }
-                catch (Exception ex)
+
+                if (strEventDesc != null)
                 {
-                    Console.WriteLine(ex.ToString());
+                    try
+                    {
+                        // Ensure machineEvents[MachineName] is a JArray
+                        if (!(machineEvents[MachineName] is JArray eventArr))
+                        {
+                            eventArr = new JArray();
+                            machineEvents[MachineName] = eventArr;
+                        }
+
+                        // Convert JArray to List<Dictionary<string, object>>
+                        var eventsList = eventArr.ToObject<List<Dictionary<string, object>>>();
+                        if (eventsList.Count >= 30)
+                        {
+                            eventsList.RemoveAt(0); // Remove the oldest event if limit is exceeded
+                        }
+
+                        // Create a new dictionary for the event
+                        var newEvent = new Dictionary<string, object>
+                        {
+                            { "EventDesc", strEventDesc },
+                            { "TimeStamp", eventTm }
+                        };
+
+                        // Add the new event to the list
+                        eventsList.Add(newEvent);
+
+                        // Update machineEvents[MachineName] with the modified list
+                        machineEvents[MachineName] = JArray.FromObject(eventsList);
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(ex.ToString());
+                    }
                 }
             }
         }
@@ -112,9 +120,9 @@ namespace TelviNix
             MachineName = MachineName.ToUpper();
             if (machineHash != null)
             {
-                if (!machineHash.ContainsKey(MachineName))
+                lock (_icollection.SyncRoot)
                 {
-                    lock (_icollection.SyncRoot)
+                    if (!machineHash.ContainsKey(MachineName))
                     {
                         machineHash.Add(MachineName, new List<ClientRuntimePerformance>());
                     }

@@ -201,6 +201,8 @@ namespace TelviNix.Tests
             };
             var reply = JsonConvert.DeserializeObject<ModelsInVRam_R>(Harness.Text(await ModelInVRamUpdate.RunAsync(Harness.Request("POST", JsonConvert.SerializeObject(sent)))));
             Assert.Equal("OK", reply.Status);
+            Assert.Equal(sent.ClientTimeStamp, reply.ClientTimeStamp);
+            Assert.True(reply.ServerTimeStamp > since.ToUniversalTime());
             Assert.Equal(new List<string> { "llama3" }, Init.ModelsInCache.GetModelsByMachine(machine));
 
             var other = GARNODEXDataLayer.FindInVramModelsOnOtherGARNODEXSes("another-server", since).Single(i => i.MachineName == machine.ToLower());
@@ -217,7 +219,11 @@ namespace TelviNix.Tests
         {
             Harness.Start();
             string machine = "other-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            string models = JsonConvert.SerializeObject(new[] { new LoadedModelStats { ModelName = "Phi3", SizeVram = 1000, ExpiresAt = DateTime.Now.AddHours(1) } });
+            string models = JsonConvert.SerializeObject(new[]
+            {
+                new LoadedModelStats { ModelName = "Phi3", SizeVram = 1000, ExpiresAt = DateTime.Now.AddHours(1) },
+                new LoadedModelStats { ModelName = "Gemma", SizeVram = 2000, ExpiresAt = DateTime.Now.AddHours(1) }
+            });
             GARNODEXDataLayer.DeleteAndInsertVRamRecords(machine, models, "other-server", DateTime.Now.AddHours(1));
 
             // The timer first fires 30 s after the start, then every minute.
@@ -225,7 +231,7 @@ namespace TelviNix.Tests
             {
                 Thread.Sleep(100);
             }
-            Assert.Contains("phi3", Init.ModelsInCache.GetModelsByMachine(machine));
+            Assert.Equal(new[] { "gemma", "phi3" }, Init.ModelsInCache.GetModelsByMachine(machine).OrderBy(m => m));
         }
 
         [Fact]

@@ -41,6 +41,16 @@ namespace TelviNix.Tests
             string report = Harness.Text(await CliQry.Run(Harness.Request("GET", "", "?Machine=EV-pc1&Evt=true"), null));
             Assert.Contains("Machine: EV-PC1", report);
             Assert.Contains("disk full", report);
+
+            // Without a machine every cached one is listed; one without events adds "{}".
+            var cache = Init.MYCSCache.GetDict();
+            cache.Clear();
+            cache["ev-a"] = new cRegistration_S { UniqueIndx = "ev-a", MachineName = "ev-Pc1" };
+            cache["ev-b"] = new cRegistration_S { UniqueIndx = "ev-b", MachineName = "ev-quiet" };
+            string all = Harness.Text(await CliQry.Run(Harness.Request("GET", "", "?Evt=true"), null));
+            cache.Clear();
+            Assert.Contains("disk full", all);
+            Assert.EndsWith("{}\n\n", all);
         }
 
         [Fact]
@@ -89,6 +99,7 @@ namespace TelviNix.Tests
                 RuntimeReceived = true, OutstandingCalls = 1, RuntimeData = new ClientRuntimePerformance { AvCPU = 20, AvMemAvailable = 2e9 },
                 ModulesInfo = new List<cModule>()
             };
+            Init.MYCSCache.GetDict().Clear();
             Init.MYCSCache.GetDict().Add(pc.UniqueIndx, pc);
             try
             {
@@ -106,13 +117,18 @@ namespace TelviNix.Tests
                 Assert.Equal("cachepc", JsonConvert.DeserializeObject<List<cRegistration_S>>(all).Single().MachineName);
 
                 Assert.Equal("", Harness.Text(await CliQry.Run(Harness.Request("GET", "", "?ExecTimes=true"), null)));
+                var fast = new cRegistration_S { UniqueIndx = "fastpc", MachineName = "fastpc", ModulesInfo = new List<cModule> { new cModule { ModuleGroupName = "M.E.1", AvModuleExecutionTime = 1 } } };
+                var slow = new cRegistration_S { UniqueIndx = "slowpc", MachineName = "slowpc", ModulesInfo = new List<cModule> { new cModule { ModuleGroupName = "m.e.1", AvModuleExecutionTime = 9 } } };
+                Init.MYCSCache.GetDict().Add(slow.UniqueIndx, slow);
+                Init.MYCSCache.GetDict().Add(fast.UniqueIndx, fast);
+                Assert.Equal("fastpc", Assert.Single(CliQry.ListOfPCsWithModuleOrderedByExecTime("m.e.1", NumToReturn: 1)).Key);
                 DateTime earliest = default, scheduled = default; int rejected = 0, total = 0;
                 Init.MYCSCache.GetDebugInfo(ref earliest, ref scheduled, ref rejected, ref total);
                 Assert.True(scheduled <= DateTime.Now);
             }
             finally
             {
-                Init.MYCSCache.Delete(new List<string> { pc.UniqueIndx });
+                Init.MYCSCache.Delete(new List<string> { pc.UniqueIndx, "fastpc", "slowpc" });
             }
         }
 
