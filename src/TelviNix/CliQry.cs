@@ -106,14 +106,14 @@ namespace TelviNix
                 {
                     var machines = Init.MYCSCache.GetMachines();
                     int slotstaken = 0;
-                    DateTime s1 = new DateTime(0L);
-                    DateTime s2 = new DateTime(0L);
-                    int cursidx = 0;
+                    DateTime earliestCallToDB = new DateTime(0L);
+                    DateTime scheduledCallToDB = new DateTime(0L);
+                    int totalRequests = 0;
                     int reqrejcount = 0;
 
-                    // Fills all four values through ref parameters. Only the reject count and the
-                    // cursor index are printed.
-                    Init.MYCSCache.GetDebugInfo(ref s1, ref s2, ref reqrejcount, ref cursidx);
+                    // Fills all four values through ref parameters. Only the rejected and the total
+                    // requests since the last database call are printed.
+                    Init.MYCSCache.GetDebugInfo(ref earliestCallToDB, ref scheduledCallToDB, ref reqrejcount, ref totalRequests);
 
                     foreach (var x in machines)
                         slotstaken += x.OutstandingCalls;
@@ -130,17 +130,17 @@ namespace TelviNix
                     responseMessage += "ReqRetryOK:" + GARNODEXGlobals.gRequestRetries.ToString() + "\n";
                     responseMessage += "ReqRetryFail:" + GARNODEXGlobals.gRequestRetryFail.ToString() + "\n";
                     responseMessage += "ReqErrors:" + GARNODEXGlobals.gRequestErrors.ToString() + "\n";
-                    responseMessage += "CursorSize: " + ((int)(numslots / 1)).ToString() + "\n";
+                    responseMessage += "CursorSize: " + numslots.ToString() + "\n";
                     responseMessage += "Slots Taken: " + slotstaken.ToString() + "/" + numslots.ToString() + " (" + perctaken.ToString("#0.00") + "%)\n";
-                    responseMessage += "RecentRequestsRejected: " + reqrejcount.ToString() + "/" + cursidx.ToString() + "\n\n";
+                    responseMessage += "RecentRequestsRejected: " + reqrejcount.ToString() + "/" + totalRequests.ToString() + "\n\n";
 
                     foreach (var me in Init.AppTrackingStats)
                     {
-                        TimeSpan diff2 = (DateTime.UtcNow - me.Value.Stats.Time);
+                        TimeSpan sinceStatsTime = (DateTime.UtcNow - me.Value.Stats.Time);
                         // Rate since the tracking stats timestamp: 600 calls over 300 seconds
                         // gives 2.00 req/s. Stats.Time is compared with UtcNow, so it has to be
                         // stored in UTC or the rate is skewed by the local offset.
-                        double rps = (double)me.Value.Calls / diff2.TotalSeconds;
+                        double rps = me.Value.Calls / sinceStatsTime.TotalSeconds;
 
                         responseMessage += me.Key;
                         responseMessage += "; Calls:";
@@ -181,10 +181,10 @@ namespace TelviNix
                         // Unlike the UtcNow used above, this uses local time, so startTime must
                         // have been taken with DateTime.Now. This line is recalculated for each
                         // tracked app, so the same DB rate repeats under every entry.
-                        TimeSpan diff3 = DateTime.Now - GARNODEXDataLayer.startTime;
+                        TimeSpan sinceDBLayerStart = DateTime.Now - GARNODEXDataLayer.startTime;
                         // Scales the call count to an hourly rate: 1,200 calls over 1,800 seconds
                         // gives 2,400.00/hour, which is 0.67/s.
-                        double callsperhour = GARNODEXDataLayer.NumCalls * (3600d / diff3.TotalSeconds);
+                        double callsperhour = GARNODEXDataLayer.NumCalls * (3600d / sinceDBLayerStart.TotalSeconds);
                         responseMessage += " DBCalls/hour: " + callsperhour.ToString("###,##0.00") + " (" + (callsperhour / 3600d).ToString("###,##0.00") + "/s)";
                         responseMessage += "\n\n";
                     }
@@ -195,8 +195,7 @@ namespace TelviNix
                 responseMessage = ReturnMachineRespData(ref MachineName);
             }
             
-            OkObjectResult resp = new OkObjectResult(responseMessage);
-            return resp;
+            return new OkObjectResult(responseMessage);
         }
 
         public static Dictionary<string, double> ListOfPCsWithModuleOrderedByExecTime(string Module, int MaxOutstandingRequests = 2, int NumToReturn = 20)
@@ -272,7 +271,7 @@ namespace TelviNix
             if (MachineName != null)
             {
                 MachineName = MachineName.ToUpper();
-                List<ClientRuntimePerformance> me = (List<ClientRuntimePerformance>)Init.MachineRuntimeStats.GetValueOrDefault(MachineName);
+                List<ClientRuntimePerformance> me = Init.MachineRuntimeStats.GetValueOrDefault(MachineName);
                 if (me != null)
                 {
                     // The header lists three columns, but each row writes a fourth,
@@ -290,8 +289,7 @@ namespace TelviNix
             {
                 // Without a machine name, the response is the full machine list serialized as JSON
                 // instead of CSV-style text.
-                string data3 = JsonConvert.SerializeObject(Init.MYCSCache.GetMachines()); //serializing to simplify returning the info to client
-                responseMessage = data3;
+                responseMessage = JsonConvert.SerializeObject(Init.MYCSCache.GetMachines()); //serializing to simplify returning the info to client
             }
             return responseMessage;
         }
