@@ -152,8 +152,8 @@ namespace TelviNix
         public static async Task<IActionResult> RunAsync(
             [HttpTrigger(AuthorizationLevel.Function, "post")] HttpRequest req)
             {
-            ModelsInVRam_S modSent = new();
-            ModelsInVRam_R modRcvd = new();
+            ModelsInVRam_S modRcvd = new();
+            ModelsInVRam_R modResp = new();
             string resp;    
 
             try
@@ -162,33 +162,33 @@ namespace TelviNix
                 var deserializedData = JsonConvert.DeserializeObject<ModelsInVRam_S>(requestBody);
                 if (deserializedData != null)
                 {
-                    modSent = deserializedData;
+                    modRcvd = deserializedData;
                 }
                 else
                 {
                     throw new Exception("Deserialization returned null");
                 }
 
-                if ((modSent.MachineName != null) && (modSent.MachineName != ""))
+                if ((modRcvd.MachineName != null) && (modRcvd.MachineName != ""))
                 {
-                    Console.WriteLine("ModelInVRamUpdate MachineName: " + modSent.MachineName);
+                    Console.WriteLine("ModelInVRamUpdate MachineName: " + modRcvd.MachineName);
                 }
                 else
                 {
                     throw new Exception("MachineName is null or empty");
                 }
-                modRcvd.ClientTimeStamp = modSent.ClientTimeStamp;
-                modRcvd.ServerTimeStamp = DateTime.UtcNow;
+                modResp.ClientTimeStamp = modRcvd.ClientTimeStamp;
+                modResp.ServerTimeStamp = DateTime.UtcNow;
 
-                if (modSent.ModelsInVRamNow != null)
+                if (modRcvd.ModelsInVRamNow != null)
                 {
-                    string strListModels = JsonConvert.SerializeObject(modSent.ModelsInVRamNow);
+                    string strListModels = JsonConvert.SerializeObject(modRcvd.ModelsInVRamNow);
                     // Add an item to the cache (for faster lookup on 'ModelInVramQuery')
                     // First remove any items in the cache from this MachineName
-                    Init.ModelsInCache.RemoveByMachineName(modSent.MachineName.ToLower());
-                    foreach (LoadedModelStats loadedModelStats in modSent.ModelsInVRamNow)
+                    Init.ModelsInCache.RemoveByMachineName(modRcvd.MachineName.ToLower());
+                    foreach (LoadedModelStats loadedModelStats in modRcvd.ModelsInVRamNow)
                     {
-                        var cachedItem = new CachedModelItem(modSent.MachineName.ToLower(),
+                        var cachedItem = new CachedModelItem(modRcvd.MachineName.ToLower(),
                                             loadedModelStats.ExpiresAt,
                                             loadedModelStats.ModelName,
                                             loadedModelStats.SizeVram);
@@ -197,25 +197,25 @@ namespace TelviNix
 
                     try
                     {
-                        GARNODEXDataLayer.DeleteAndInsertVRamRecords(modSent.MachineName.ToLower(),
+                        GARNODEXDataLayer.DeleteAndInsertVRamRecords(modRcvd.MachineName.ToLower(),
                                                                 strListModels,
                                                                 Environment.MachineName, 
-                                                                modSent.LatestModelExpiry);
+                                                                modRcvd.LatestModelExpiry);
                     }
                     catch (System.Exception e)
                     {
-                        modRcvd.Status = "Error updating DB";
+                        modResp.Status = "Error updating DB";
                         resp = "Error updating DB: " + e.Message;
-                        return new OkObjectResult(JsonConvert.SerializeObject(modRcvd));
+                        return new OkObjectResult(JsonConvert.SerializeObject(modResp));
                     }
                 }
-                modRcvd.Status = "OK"; 
-                resp = JsonConvert.SerializeObject(modRcvd);
+                modResp.Status = "OK"; 
+                resp = JsonConvert.SerializeObject(modResp);
             }
             catch (Exception e)
             {
                 resp = "Exception: " + e.Message;
-                modRcvd.Status = "Exception";
+                modResp.Status = "Exception";
             }
             return new OkObjectResult(resp);
         }

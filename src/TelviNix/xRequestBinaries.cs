@@ -20,35 +20,35 @@ namespace TelviNix
             ILogger log)
         {
             string resp;
-            xRequestBinaries_S xReqBinSent = new xRequestBinaries_S();
-            xRequestBinaries_R xReqBinRcvd = new xRequestBinaries_R();
+            xRequestBinaries_S xReqBinRcvd = new xRequestBinaries_S();
+            xRequestBinaries_R xReqBinResp = new xRequestBinaries_R();
 
             try
             {
                 string requestBody = await new StreamReader(req.Body).ReadToEndAsync();
-                xReqBinSent = JsonConvert.DeserializeObject<xRequestBinaries_S>(requestBody);
-                string appBins = Path.GetFullPath(Path.Combine(gMasterAppCache, xReqBinSent.AppBinariesNeeded));
+                xReqBinRcvd = JsonConvert.DeserializeObject<xRequestBinaries_S>(requestBody);
+                string appBins = Path.GetFullPath(Path.Combine(gMasterAppCache, xReqBinRcvd.AppBinariesNeeded));
                 // Only files inside the master app cache are served.
                 if (appBins.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(gMasterAppCache)) + Path.DirectorySeparatorChar) && File.Exists(appBins))
                 {
                     using BinaryReader binReader = new BinaryReader(new FileStream(appBins, FileMode.Open, FileAccess.Read));
                     long numOfBytes = new FileInfo(appBins).Length;
-                    xReqBinRcvd.Binaries = binReader.ReadBytes((int)numOfBytes);
-                    xReqBinRcvd.ReqStatus = "OK";
+                    xReqBinResp.Binaries = binReader.ReadBytes((int)numOfBytes);
+                    xReqBinResp.ReqStatus = "OK";
                 }
                 else
                 {
-                    xReqBinRcvd.ReqStatus = "File doesnt exist";
-                    xReqBinRcvd.Binaries = null;
+                    xReqBinResp.ReqStatus = "File doesnt exist";
+                    xReqBinResp.Binaries = null;
                 }
-                xReqBinRcvd.xCliTimeStamp = xReqBinSent.xCliTimeStamp;  //Used for telemetry
-                xReqBinRcvd.ServerTimeStamp = DateTime.UtcNow;  //Used for telemetry
-                resp = JsonConvert.SerializeObject(xReqBinRcvd);
+                xReqBinResp.xCliTimeStamp = xReqBinRcvd.xCliTimeStamp;  //Used for telemetry
+                xReqBinResp.ServerTimeStamp = DateTime.UtcNow;  //Used for telemetry
+                resp = JsonConvert.SerializeObject(xReqBinResp);
             }
             catch (Exception e)
             {
                 resp= "Exception: " + e.Message;
-                xReqBinRcvd.ReqStatus = "Exception";
+                xReqBinResp.ReqStatus = "Exception";
             }
 
             return new OkObjectResult(resp);
