@@ -64,7 +64,7 @@ namespace TelviNix
 
                 // Converts bytes to gigabytes by dividing by one billion, e.g. 2,500,000,000 bytes
                 // shows as 2.500 GB.
-                TotalFreeMemInBytes = TotalFreeMemInBytes / (Int64)1e9;
+                TotalFreeMemInBytes = TotalFreeMemInBytes / 1e9;
                 DateTime EarliestCallToDB = new DateTime(0);
                 DateTime ScheduledCallToDB = new DateTime(0);
                 int RejectedRequests = 0;
@@ -111,8 +111,8 @@ namespace TelviNix
                 NumProcessors = NumNonZombies;
                 // If the cache is empty this divides by zero and yields NaN, which prints as text
                 // instead of throwing.
-                double PercentBusy = ((double)CountOfCalls / (double)NumProcessors) * 100;
-                responseMessage = responseMessage + "\tSlots Taken:\t\t" + CountOfCalls + "/" + NumProcessors + "" + " (" + PercentBusy.ToString("#0.00") + "%)\n\n";
+                double PercentBusy = (CountOfCalls / NumProcessors) * 100;
+                responseMessage = responseMessage + "\tSlots Taken:\t\t" + CountOfCalls + "/" + NumProcessors + " (" + PercentBusy.ToString("#0.00") + "%)\n\n";
                 responseMessage = responseMessage + Details;
 
                 return new OkObjectResult(responseMessage);
@@ -295,12 +295,12 @@ namespace TelviNix
             }
             if (y == null)
                 return 1;
-            int isComplete;
+            int comparison;
             // Sorting is by CallsInCache descending; the second comparison can only return zero
             // once the first one has returned zero, so it never breaks ties.
-            isComplete = y.CallsInCache.CompareTo(x.CallsInCache);
-            if (isComplete != 0)
-                return isComplete;
+            comparison = y.CallsInCache.CompareTo(x.CallsInCache);
+            if (comparison != 0)
+                return comparison;
             return x.CallsInCache.CompareTo(y.CallsInCache);
         }
 
@@ -315,12 +315,12 @@ namespace TelviNix
             }
             if (y == null)
                 return 1;
-            int isComplete;
+            int comparison;
             // Sorting is by SystemCalcCapability descending, so the most capable machines come
             // first; equal capabilities compare as zero.
-            isComplete = y.SystemCalcCapability.CompareTo(x.SystemCalcCapability);
-            if (isComplete != 0)
-                return isComplete;
+            comparison = y.SystemCalcCapability.CompareTo(x.SystemCalcCapability);
+            if (comparison != 0)
+                return comparison;
             return x.SystemCalcCapability.CompareTo(y.SystemCalcCapability);
         }
 
@@ -397,11 +397,11 @@ namespace TelviNix
                 {
                     Augmentations.AddData(Key, Value);  // check
                     GARNODEXDataLayer mycs = new GARNODEXDataLayer();
-                    List<cRegistration_S> p1 = mycs.GetMachinesWithModel(Environment.MachineName, 80, Value);
+                    List<cRegistration_S> machinesWithModel = mycs.GetMachinesWithModel(Environment.MachineName, 80, Value);
                     mycs.Close();
                     lock (PCCache)
                     {
-                        UpdatePCCache(PCCache, p1, true);
+                        UpdatePCCache(PCCache, machinesWithModel, true);
                     }
                 }
                 // Always returns false, whether or not anything was added.
@@ -478,7 +478,7 @@ namespace TelviNix
                     lock (PCCache)
                     {
                         GARNODEXDataLayer mycs = new GARNODEXDataLayer();
-                        List<cRegistration_S> p1 = mycs.GetMachineBatch(Environment.MachineName, mc.Get(), fMaximize, Init.ClientsToInclude);
+                        List<cRegistration_S> batch = mycs.GetMachineBatch(Environment.MachineName, mc.Get(), fMaximize, Init.ClientsToInclude);
                         mycs.Close();
 
                         fDBCalled = true;
@@ -491,10 +491,10 @@ namespace TelviNix
                         if (!fStressed)
                         {
                             // remove stressed ones - but let a few through, every so often
-                            p1 = RemoveStressedClients(p1);
+                            batch = RemoveStressedClients(batch);
                         }
 
-                        UpdatePCCache(PCCache, p1, false);
+                        UpdatePCCache(PCCache, batch, false);
 
                         // This uses integer division, so the ratio is 0 whenever the cache is
                         // smaller than the cursor; fMaximize is never set here, so this branch
@@ -504,19 +504,19 @@ namespace TelviNix
                             // reduce the cursor size
                             _ = mc.Decrement();
                         }
-                        ExtractModelNames(p1);
+                        ExtractModelNames(batch);
                     }
 
-                    var right = new Random();
+                    var random = new Random();
                     // this the way we're implementing a juste la poursuite - primary and secondary ( stressed) + aux clients
                     // when we get stressed, we expand the cache with stressed PCs
-                    double rand = right.NextDouble();
+                    double rand = random.NextDouble();
                     // The random delay of 0 to 120 seconds spreads out early refreshes, e.g. a
                     // value of 0.25 gives 30 seconds.
-                    double NumSeconds = (double)(120 * rand);
+                    double NumSeconds = 120 * rand;
                     // One tick is 100 ns, so multiplying by 10,000,000 converts seconds to ticks;
                     // the fractional part of the seconds is dropped.
-                    EarliestCallToDB = DateTime.Now + new TimeSpan((long)(NumSeconds) * 10000000); // make sure we wait up to 120 seconds before doing a DB call
+                    EarliestCallToDB = DateTime.Now + new TimeSpan((long)NumSeconds * TimeSpan.TicksPerSecond); // make sure we wait up to 120 seconds before doing a DB call
                     ScheduledCallToDB = DateTime.Now + new TimeSpan(0, 5, 0);  // make sure we do a DB call every 5 min
 
                     // The counters restart after each refresh, so the rejection ratio covers only
