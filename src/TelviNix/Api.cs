@@ -81,8 +81,8 @@ public static class Api
 
         // Keyed by machine name, not Id, so rows for different machines sharing a name merge into
         // one entry and later rows overwrite earlier details.
-        var machineToUniqueIdsMap = new Dictionary<string, (SortedSet<string> ModelsSet, Dictionary<string, object> MachineDetails)>();
-        var logPerUniqueIndexCount = new Dictionary<string, int>();
+        var machinesByName = new Dictionary<string, (SortedSet<string> ModelsSet, Dictionary<string, object> MachineDetails)>();
+        var rowsPerMachineName = new Dictionary<string, int>();
         string result = "";
         var allUniqueModels = new SortedSet<string>(); // For storing all unique models globally
 
@@ -116,35 +116,35 @@ public static class Api
                     string machineName = reader.IsDBNull(1) ? "Unknown" : reader.GetString(1);
                     string uniqueIndx = reader.IsDBNull(1) ? string.Empty : reader.GetString(11);
 
-                    if (!machineToUniqueIdsMap.ContainsKey(machineName))
+                    if (!machinesByName.ContainsKey(machineName))
                     {
-                        machineToUniqueIdsMap[machineName] = (new SortedSet<string>(), new Dictionary<string, object>());
+                        machinesByName[machineName] = (new SortedSet<string>(), new Dictionary<string, object>());
                     }
 
                     // Counts rows per machine name; because of the join a machine contributes one
                     // row per module record, so InstanceCount is a row count, not a
                     // distinct-machine count.
-                    if (logPerUniqueIndexCount.ContainsKey(machineName))
+                    if (rowsPerMachineName.ContainsKey(machineName))
                     {
-                        logPerUniqueIndexCount[machineName] += 1; 
+                        rowsPerMachineName[machineName] += 1; 
                     }
                     else
                     {
-                        logPerUniqueIndexCount[machineName] = 1; 
+                        rowsPerMachineName[machineName] = 1; 
                     }
 
-                    machineToUniqueIdsMap[machineName].MachineDetails["OSRuntimeSeconds"] = FormatDecimalPlaces(SafeGetValue(reader, 12), 0);
-                    machineToUniqueIdsMap[machineName].MachineDetails["Capability"] = SafeGetValue(reader, 2);
-                    machineToUniqueIdsMap[machineName].MachineDetails["AvCPU"] = FormatPercentage(SafeGetValue(reader, 3), 2);
-                    machineToUniqueIdsMap[machineName].MachineDetails["%CPUOver80"] = FormatPercentage(SafeGetValue(reader, 4), 2);
-                    machineToUniqueIdsMap[machineName].MachineDetails["AvMemAvail"] = FormatMemoryGB(SafeGetValue(reader, 5), 2);
-                    machineToUniqueIdsMap[machineName].MachineDetails["AvPgSec"] = FormatRoundedValue(SafeGetValue(reader, 6), 0);
-                    machineToUniqueIdsMap[machineName].MachineDetails["%PgSecOver500"] = FormatRoundedValue(SafeGetValue(reader, 7), 0);
-                    machineToUniqueIdsMap[machineName].MachineDetails["AvDiskQ"] = FormatDecimalPlaces(SafeGetValue(reader, 8), 2);
+                    machinesByName[machineName].MachineDetails["OSRuntimeSeconds"] = FormatDecimalPlaces(SafeGetValue(reader, 12), 0);
+                    machinesByName[machineName].MachineDetails["Capability"] = SafeGetValue(reader, 2);
+                    machinesByName[machineName].MachineDetails["AvCPU"] = FormatPercentage(SafeGetValue(reader, 3), 2);
+                    machinesByName[machineName].MachineDetails["%CPUOver80"] = FormatPercentage(SafeGetValue(reader, 4), 2);
+                    machinesByName[machineName].MachineDetails["AvMemAvail"] = FormatMemoryGB(SafeGetValue(reader, 5), 2);
+                    machinesByName[machineName].MachineDetails["AvPgSec"] = FormatRoundedValue(SafeGetValue(reader, 6), 0);
+                    machinesByName[machineName].MachineDetails["%PgSecOver500"] = FormatRoundedValue(SafeGetValue(reader, 7), 0);
+                    machinesByName[machineName].MachineDetails["AvDiskQ"] = FormatDecimalPlaces(SafeGetValue(reader, 8), 2);
                     // Passed through raw, unlike the other metrics, so a null shows as an empty
                     // DBNull string rather than "N/A".
-                    machineToUniqueIdsMap[machineName].MachineDetails["%DiskQOver20"] = SafeGetValue(reader, 9);
-                    machineToUniqueIdsMap[machineName].MachineDetails["InstanceCount"] = logPerUniqueIndexCount[machineName];
+                    machinesByName[machineName].MachineDetails["%DiskQOver20"] = SafeGetValue(reader, 9);
+                    machinesByName[machineName].MachineDetails["InstanceCount"] = rowsPerMachineName[machineName];
 
 
                     if (!reader.IsDBNull(10))  // JsonBlobContext is at index 10
@@ -168,7 +168,7 @@ public static class Api
                                     {
                                         continue;
                                     }
-                                    machineToUniqueIdsMap[machineName].ModelsSet.Add(modelName);
+                                    machinesByName[machineName].ModelsSet.Add(modelName);
                                     allUniqueModels.Add(modelName);  // Adding to global unique model set
                                 }
                             }
@@ -183,7 +183,7 @@ public static class Api
         }
 
         // Sorting machines alphabetically before generating the response
-        foreach (var machine in machineToUniqueIdsMap.OrderBy(x => x.Key))
+        foreach (var machine in machinesByName.OrderBy(x => x.Key))
         {
             result += $"Machine Name: {machine.Key}\n";
             result += $"Machine Details:\n";

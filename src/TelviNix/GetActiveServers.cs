@@ -69,7 +69,7 @@ namespace TelviNix
             long    TotalGraphicsRAM     = 0;
 
             string MachineNames = "Connected Machines:";
-            string dotNETInfo   = MachineNames;
+            string MachineList   = MachineNames;
 
             if ( AllMachines.Count > 0 )
             {
@@ -92,7 +92,7 @@ namespace TelviNix
                         AvgLatency           += data.RoundtripLatency;
                         AvgConnectionTime    += (data.LastUpdatedUtc - data.RegClientTimeStamp);
 
-                        AvgServCallsPerHr    += (double) data.ServiceCallsPerHour;
+                        AvgServCallsPerHr    += data.ServiceCallsPerHour;
                         // A battery value of 255 counts as 100%, so those machines do not skew the
                         // average upward.
                         AvgBattery           += data.BatteryPerc == 255 ? 100 : data.BatteryPerc;
@@ -128,13 +128,13 @@ namespace TelviNix
                         }
 
                         // Encoded because the list is written raw inside a pre element.
-                        dotNETInfo += Environment.NewLine + "\t" + System.Net.WebUtility.HtmlEncode(NodeName);
+                        MachineList += Environment.NewLine + "\t" + System.Net.WebUtility.HtmlEncode(NodeName);
                     }
                 }
             }
 
             TimeSpan AVLatency           = TimeSpan.Zero;
-            TimeSpan formattedConnTime   = TimeSpan.Zero;
+            TimeSpan AvConnectionTime   = TimeSpan.Zero;
             double AvgServCallsPerHour   = 0;
             int AvBattery                = 0;
 
@@ -148,7 +148,7 @@ namespace TelviNix
                 // TimeSpans are averaged through ticks; e.g. 30 ms and 50 ms over 2 machines gives
                 // 40 ms.
                 AVLatency          = TimeSpan.FromTicks( AvgLatency.Ticks        / NactiveServers );
-                formattedConnTime  = TimeSpan.FromTicks( AvgConnectionTime.Ticks / NactiveServers );
+                AvConnectionTime  = TimeSpan.FromTicks( AvgConnectionTime.Ticks / NactiveServers );
                 AvgServCallsPerHour = AvgServCallsPerHr / NactiveServers;
                 AvBattery         = AvgBattery / NactiveServers;
             }
@@ -162,7 +162,7 @@ namespace TelviNix
 
             string formattedConnectionTime = "";
             // Zero or sub-second averages produce an empty string, shown as an empty cell.
-            formattedConnectionTime = FormatConnectionTime(formattedConnTime, formattedConnectionTime);
+            formattedConnectionTime = FormatConnectionTime(AvConnectionTime, formattedConnectionTime);
 
             // TotalPhysicalRAM is formatted as formTRAM but not placed in this table.
             Dictionary<string, string> results = new Dictionary<string, string>
@@ -182,7 +182,7 @@ namespace TelviNix
 
             // Column width is half of ten pixels per character of the longest key; 30 characters
             // gives 150px.
-            int mw               = results.Keys.Max(k => k.Length) * 10 / 2;;
+            int mw               = results.Keys.Max(k => k.Length) * 10 / 2;
             string htmlResponse  = $@"<html>
 <head>
     <title>Jalnera PrivateAI Live Resource Report</title>
@@ -218,16 +218,16 @@ namespace TelviNix
                 htmlResponse = htmlResponse + "<h2>" + MachineNames + "</h2>";
 
                 // Strips the leading title so the heading is not repeated inside the pre block.
-                dotNETInfo   = dotNETInfo.Substring( MachineNames.Length);      // Remove Title
+                MachineList   = MachineList.Substring( MachineNames.Length);      // Remove Title
 
-                htmlResponse = htmlResponse + "<pre>" + dotNETInfo + "</pre>";
+                htmlResponse = htmlResponse + "<pre>" + MachineList + "</pre>";
             }
 
             htmlResponse = htmlResponse + "</body></html>";
 
             // Written straight to the response so the content type is text/html; the EmptyResult
             // then adds nothing.
-            req.HttpContext.Response.StatusCode = 200;
+            req.HttpContext.Response.StatusCode = StatusCodes.Status200OK;
             req.HttpContext.Response.ContentType = "text/html";
             await req.HttpContext.Response.WriteAsync(htmlResponse);
 
