@@ -33,8 +33,7 @@ namespace TelviNix
     {
         public static string GenerateCausalityId()
         {
-            var uniqueId = $"{DateTime.Now:yyyyMMdd:HHmmss.ffff}-{Init.GARNODEXInstance}-{Guid.NewGuid():N}";
-            return uniqueId;
+            return $"{DateTime.Now:yyyyMMdd:HHmmss.ffff}-{Init.GARNODEXInstance}-{Guid.NewGuid():N}";
         }
 
         [Function("DoWork")]
@@ -221,7 +220,7 @@ namespace TelviNix
             }
             catch (System.Exception e)
             {
-                var ExceptionName = (e.GetType()).Name;
+                var ExceptionName = e.GetType().Name;
                 log?.LogWarning("{ExceptionType} caught. Message: {Message}, StackTrace: {StackTrace}",
                 ExceptionName, e.Message, e.StackTrace);
 
@@ -240,12 +239,12 @@ namespace TelviNix
 
                 return new ObjectResult(new ProblemDetails
                 {
-                    Status = 500,
+                    Status = StatusCodes.Status500InternalServerError,
                     Title = "An unexpected error occurred",
                     Detail = e.Message
                 })
                 {
-                    StatusCode = 500
+                    StatusCode = StatusCodes.Status500InternalServerError
                 };
             }
             finally
@@ -253,8 +252,7 @@ namespace TelviNix
                 // Let's write some tracking stats out to azure tables
                 if (xr != null && c != null && !GARNODEXMinion.IsMinionRequest(c))
                 {
-                    var xc_req_json = JsonConvert.SerializeObject(AttributeProcessor.ProcessDataStructure(c.DeepCopy()));
-                    xr.CausalityId = xc_req_json;
+                    xr.CausalityId = JsonConvert.SerializeObject(AttributeProcessor.ProcessDataStructure(c.DeepCopy()));
                     xr.MYCSDuration = DateTime.Now - intRoundTripStart;
                     xr.MYCSEndpoint = req.Host.ToString();
                     if (SelectedPC != null)
@@ -271,11 +269,9 @@ namespace TelviNix
                         {
                             CopyPathAndTimingTelemetry(xc, xr);
                         }
-                        var tmp = xc.InternalTelContext.Sequence;
                         xr.InternalTelContext = xc.InternalTelContext.DeepCopy();
                     }
 
-                    var xrc = xr.ReturnCode;
                     TelemetryBuffer.Add(xr);
                 }
             }
@@ -445,7 +441,6 @@ namespace TelviNix
             // Marshall our response with transfer to client
             string responseMessage = Newtonsoft.Json.JsonConvert.SerializeObject(s);
 
-            var EndofTransfer = s.EndOfResponse;
 
             Interlocked.Increment(ref Init.NumRoundTrips);
 
@@ -469,7 +464,6 @@ namespace TelviNix
 
             // Marshall our response with transfer to client
             string responseMessage = Newtonsoft.Json.JsonConvert.SerializeObject(s);
-            var EndofTransfer = s.EndOfResponse;
 
             Interlocked.Increment(ref Init.NumRoundTrips);
 
@@ -562,7 +556,7 @@ namespace TelviNix
                 // Determine utilization
                 if (NumPC > 0)
                 {
-                    ret = ((double)TotalOutstanding / (double)NumPC) * 100;
+                    ret = ((double)TotalOutstanding / NumPC) * 100;
                 }
                 else
                 {
@@ -779,8 +773,6 @@ namespace TelviNix
                                     if (!string.IsNullOrEmpty(line))
                                     {
                                         xr = JsonConvert.DeserializeObject<cExecuteResponse>(line);
-                                        var xr_dur = xr.ServerTimeStamp - xc.ServerTimeStamp;
-                                        var res_xfer = DateTime.UtcNow - xr.ServerTimeStamp;
                                         s.ClientTimeStamp = c.ClientTimeStamp;
 
                                         // Deserialize and extract other information from the response
@@ -1514,12 +1506,10 @@ namespace TelviNix
         private static bool IsRouterExeAvailable(string moduleBinaryName, out string RouterExePath)
         {
             bool ret = false;
-            string GathererModuleName;
-            GathererModuleName = GARNODEXData.GARNODEXGlobals.gMasterAppCache;
-            string ModulePath = System.IO.Path.Combine(GathererModuleName, moduleBinaryName + ".zip");
-            string archivePath = ModulePath;
-            string TempExpansion = System.IO.Path.Combine(GathererModuleName, "temp", moduleBinaryName);
-            string FinalDestination = System.IO.Path.Combine(GathererModuleName, moduleBinaryName);
+            string MasterAppCache = GARNODEXData.GARNODEXGlobals.gMasterAppCache;
+            string archivePath = System.IO.Path.Combine(MasterAppCache, moduleBinaryName + ".zip");
+            string TempExpansion = System.IO.Path.Combine(MasterAppCache, "temp", moduleBinaryName);
+            string FinalDestination = System.IO.Path.Combine(MasterAppCache, moduleBinaryName);
             string routerPath = System.IO.Path.Combine(FinalDestination, "router.exe");
             RouterExePath = routerPath;
             
@@ -1618,7 +1608,6 @@ namespace TelviNix
                 var _response = _request.GetResponse();
                 var HttpResponse = (HttpWebResponse)_response;
                 returnStatus = HttpResponse.StatusDescription;
-                var T_Ms_Tm = DateTime.Now - CSend_SStart;
 
                 // Get the stream containing content returned by the server.
                 // The using block ensures the stream is automatically closed.
