@@ -109,7 +109,7 @@ public static class BlobStore
         catch (Exception ex)
         {
             log.LogError("PUT error: " + ex.Message);
-            return new StatusCodeResult(500);
+            return new StatusCodeResult(StatusCodes.Status500InternalServerError);
         }
     }
 
@@ -143,7 +143,7 @@ public static class BlobStore
         catch (Exception ex)
         {
             log.LogError("GET error: " + ex.Message);
-            return new StatusCodeResult(500);
+            return new StatusCodeResult(StatusCodes.Status500InternalServerError);
         }
     }
 
@@ -177,7 +177,7 @@ public static class BlobStore
         catch (Exception ex)
         {
             log.LogError("DELETE error: " + ex.Message);
-            return new StatusCodeResult(500);
+            return new StatusCodeResult(StatusCodes.Status500InternalServerError);
         }
     }
 

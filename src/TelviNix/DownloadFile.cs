@@ -82,7 +82,7 @@ namespace TelviNix
                 // The exception's message names the server path, so it is not sent.
                 return new ObjectResult("Error processing request.")
                 {
-                    StatusCode = 500
+                    StatusCode = StatusCodes.Status500InternalServerError
                 };
             }
         }

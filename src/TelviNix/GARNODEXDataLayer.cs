@@ -650,7 +650,7 @@ namespace TelviNix
                 rdr?.Close();
             }
 
-            return retMachine; ;
+            return retMachine;
         } // cRegistration? FindMachine(string MachineName)
 
 
@@ -870,7 +870,7 @@ namespace TelviNix
             reg.RoundtripLatency = (TimeSpan)outRow["RoundTripLatency"];
             // OSRuntimeSeconds is multiplied by 10,000,000 ticks per second; for example 3600
             // seconds gives 36,000,000,000 ticks, which is one hour.
-            reg.OSRuntime = new TimeSpan(10000000 * (long)outRow["OSRuntimeSeconds"]);
+            reg.OSRuntime = new TimeSpan(TimeSpan.TicksPerSecond * (long)outRow["OSRuntimeSeconds"]);
             reg.RuntimeReceived = (bool)outRow["RuntimeReceived"];
             reg.SystemCalcCapability = Convert.ToUInt64(outRow["SystemCalcCapability"]);
             reg.GPUCalcCapability = (double)outRow["GPUCalcCapability"];
