@@ -39,8 +39,8 @@ namespace TalvaRel
 
         private static byte[] GenerateHash(byte[] input)
         {
-            SHA256 hmac = SHA256.Create();
-            return hmac.ComputeHash(input);
+            SHA256 sha256 = SHA256.Create();
+            return sha256.ComputeHash(input);
         }
 
     }

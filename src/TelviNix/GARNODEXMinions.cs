@@ -187,13 +187,12 @@ namespace TelviNix
 
         public GARNODEXMinion FindMinion(string minionUniqueID, int chunkNumber)
         {
-            GARNODEXMinion minion = MinionList.FirstOrDefault(m => MinionsUniqueID == minionUniqueID &&  m.AggregatedCall.ChunkNumber == chunkNumber);
-            return minion;  
+            return MinionList.FirstOrDefault(m => MinionsUniqueID == minionUniqueID &&  m.AggregatedCall.ChunkNumber == chunkNumber);
         }
 
         public async Task Mobilize()
         {
-            IActionResult myresp = await DoWork.DoWorkWork(GetFirstMinion(), (HttpRequest)req, log, cancellationToken);
+            IActionResult myresp = await DoWork.DoWorkWork(GetFirstMinion(), req, log, cancellationToken);
             if (myresp is OkObjectResult okObjectResult)
             {
                 if (okObjectResult.Value is string value && value == "Not accepting requests at this time")
