@@ -426,17 +426,17 @@ namespace TelviNix
                 // now fill in the ModuleInfo in it.
                 foreach (var reg in retMachines)
                 {
-                    SqlCommand oCmd5 = new SqlCommand("spFindMachineModulesData", conn);
-                    oCmd5.CommandType = CommandType.StoredProcedure;
-                    oCmd5.Parameters.Add(new SqlParameter("@MachineName", reg.MachineName));
+                    SqlCommand oModulesCmd = new SqlCommand("spFindMachineModulesData", conn);
+                    oModulesCmd.CommandType = CommandType.StoredProcedure;
+                    oModulesCmd.Parameters.Add(new SqlParameter("@MachineName", reg.MachineName));
 
                     NumCalls++;
 
-                    using SqlDataReader rdr5 = oCmd5.ExecuteReader();
+                    using SqlDataReader modulesRdr = oModulesCmd.ExecuteReader();
 
-                    reg.ModulesInfo = ReadMachineModules(rdr5);
+                    reg.ModulesInfo = ReadMachineModules(modulesRdr);
 
-                    rdr5.Close();
+                    modulesRdr.Close();
                 }
 
             }
@@ -496,16 +496,16 @@ namespace TelviNix
                 // now fill in the ModuleInfo in it.
                 foreach (var reg in retMachines)
                 {
-                    SqlCommand oCmd5 = new SqlCommand("spFindMachineModulesData", conn);
-                    oCmd5.CommandType = CommandType.StoredProcedure;
-                    oCmd5.Parameters.Add(new SqlParameter("@MachineName", reg.MachineName));
+                    SqlCommand oModulesCmd = new SqlCommand("spFindMachineModulesData", conn);
+                    oModulesCmd.CommandType = CommandType.StoredProcedure;
+                    oModulesCmd.Parameters.Add(new SqlParameter("@MachineName", reg.MachineName));
 
                     NumCalls++;
-                    using SqlDataReader rdr5 = oCmd5.ExecuteReader();
+                    using SqlDataReader modulesRdr = oModulesCmd.ExecuteReader();
 
-                    reg.ModulesInfo = ReadMachineModules(rdr5);
+                    reg.ModulesInfo = ReadMachineModules(modulesRdr);
 
-                    rdr5.Close();
+                    modulesRdr.Close();
                 }
 
             }
@@ -561,16 +561,16 @@ namespace TelviNix
                 // now fill in the ModuleInfo in it.
                 foreach (var reg in retMachines)
                 {
-                    SqlCommand oCmd5 = new SqlCommand("spFindMachineModulesData", conn);
-                    oCmd5.CommandType = CommandType.StoredProcedure;
-                    oCmd5.Parameters.Add(new SqlParameter("@MachineName", reg.MachineName));
+                    SqlCommand oModulesCmd = new SqlCommand("spFindMachineModulesData", conn);
+                    oModulesCmd.CommandType = CommandType.StoredProcedure;
+                    oModulesCmd.Parameters.Add(new SqlParameter("@MachineName", reg.MachineName));
 
                     NumCalls++;
-                    using SqlDataReader rdr5 = oCmd5.ExecuteReader();
+                    using SqlDataReader modulesRdr = oModulesCmd.ExecuteReader();
 
-                    reg.ModulesInfo = ReadMachineModules(rdr5);
+                    reg.ModulesInfo = ReadMachineModules(modulesRdr);
 
-                    rdr5.Close();
+                    modulesRdr.Close();
                 }
             }
             // A failure is passed on, so a partial list is never taken as complete.
@@ -616,12 +616,12 @@ namespace TelviNix
                 }
 
                 // we have finished reading the top part of the machine , now load the module info
-                SqlCommand oCmd2 = new SqlCommand("spFindMachineModulesData", conn);
-                oCmd2.CommandType = CommandType.StoredProcedure;
-                oCmd2.Parameters.Add(new SqlParameter("@MachineName", MachineName));
+                SqlCommand oModulesCmd = new SqlCommand("spFindMachineModulesData", conn);
+                oModulesCmd.CommandType = CommandType.StoredProcedure;
+                oModulesCmd.Parameters.Add(new SqlParameter("@MachineName", MachineName));
 
                 NumCalls++;
-                rdr = oCmd2.ExecuteReader();
+                rdr = oModulesCmd.ExecuteReader();
                 if (rdr.HasRows)
                 {
                     if (retMachine != null)
@@ -680,13 +680,13 @@ namespace TelviNix
                 }
 
                 // we have finished reading the top part of the machine , now load the module info
-                SqlCommand oCmd2 = new SqlCommand("spFindMachineModulesData", conn);
-                oCmd2.CommandType = CommandType.StoredProcedure;
+                SqlCommand oModulesCmd = new SqlCommand("spFindMachineModulesData", conn);
+                oModulesCmd.CommandType = CommandType.StoredProcedure;
                 // The module lookup uses the machine name from the row found, not the index.
-                oCmd2.Parameters.Add(new SqlParameter("@MachineName", retMachine?.MachineName));
+                oModulesCmd.Parameters.Add(new SqlParameter("@MachineName", retMachine?.MachineName));
 
                 NumCalls++;
-                rdr = oCmd2.ExecuteReader();
+                rdr = oModulesCmd.ExecuteReader();
                 // When no module rows exist, ModulesInfo keeps whatever ReadMachineRow left it as.
                 if (rdr.HasRows)
                 {
@@ -740,12 +740,12 @@ namespace TelviNix
                 }
 
                 // we have finished reading the top part of the machine , now load the module info
-                SqlCommand oCmd2 = new SqlCommand("spFindMachineModulesData", conn);
-                oCmd2.CommandType = CommandType.StoredProcedure;
-                oCmd2.Parameters.Add(new SqlParameter("@MachineName", retMachine?.MachineName));
+                SqlCommand oModulesCmd = new SqlCommand("spFindMachineModulesData", conn);
+                oModulesCmd.CommandType = CommandType.StoredProcedure;
+                oModulesCmd.Parameters.Add(new SqlParameter("@MachineName", retMachine?.MachineName));
 
                 NumCalls++;
-                rdr = oCmd2.ExecuteReader();
+                rdr = oModulesCmd.ExecuteReader();
                 if (rdr.HasRows)
                 {
                     if (retMachine != null)
@@ -1309,14 +1309,14 @@ namespace TelviNix
                 return;
             }
 
-            SqlCommand oCmd4 = new SqlCommand("select Id from RegisteredModules where ModuleBinaryFileName = @ModuleBinaryFileName", conn);
+            SqlCommand oRegisteredCmd = new SqlCommand("select Id from RegisteredModules where ModuleBinaryFileName = @ModuleBinaryFileName", conn);
             // The lookup uses the lower-cased group name, so
             // RegisteredModules.ModuleBinaryFileName must hold lower-case values for a match under
             // a case-sensitive collation.
-            oCmd4.Parameters.Add(new SqlParameter("@ModuleBinaryFileName", mod.ModuleGroupName.ToLower()));
+            oRegisteredCmd.Parameters.Add(new SqlParameter("@ModuleBinaryFileName", mod.ModuleGroupName.ToLower()));
 
             NumCalls++;
-            SqlDataReader rdr = oCmd4.ExecuteReader();
+            SqlDataReader rdr = oRegisteredCmd.ExecuteReader();
 
             if (rdr.HasRows == false)
             {
@@ -1336,10 +1336,10 @@ namespace TelviNix
             // see if theres an existing entry with the same Machine, module name
 
 
-            SqlCommand oCmd3 = new SqlCommand("select Id from ModulesOnMachines where MachineID = '" + idInsert.ToString() + "' and ModuleID = '" + ID.ToString() + "'", conn);
+            SqlCommand oReferenceCmd = new SqlCommand("select Id from ModulesOnMachines where MachineID = '" + idInsert.ToString() + "' and ModuleID = '" + ID.ToString() + "'", conn);
 
             NumCalls++;
-            rdr = oCmd3.ExecuteReader();
+            rdr = oReferenceCmd.ExecuteReader();
 
             // HasRows is captured before the reader is closed so that the insert or update branch
             // can be chosen afterwards.
@@ -1359,44 +1359,44 @@ namespace TelviNix
             if (fExists == false)
             {
 
-                SqlCommand oCmd2 = new SqlCommand("INSERT INTO MODULESONMACHINES (MachineID, ModuleID, AvModuleExecutionTime, StDevModuleExecutionTime, AvModuleProcessorTime, AvModuleRamUseWS, AvModuleRamUsePB ) OUTPUT inserted.Id VALUES('" +
+                SqlCommand oInsertCmd = new SqlCommand("INSERT INTO MODULESONMACHINES (MachineID, ModuleID, AvModuleExecutionTime, StDevModuleExecutionTime, AvModuleProcessorTime, AvModuleRamUseWS, AvModuleRamUsePB ) OUTPUT inserted.Id VALUES('" +
                                                                                                             idInsert.ToString() + "','" + ID.ToString() + "','" +
                                                                                                             mod.AvModuleExecutionTime.ToString(CultureInfo.InvariantCulture) + "','" +
                                                                                                             mod.StDevModuleExecutionTime.ToString(CultureInfo.InvariantCulture) + "','" + mod.AvModuleProcessorTm.ToString(CultureInfo.InvariantCulture) + "','" +
                                                                                                             mod.AvModuleRamUseWS.ToString() + "','" + mod.AvModuleRamUsePB.ToString() + "')", conn);
-                oCmd2.UpdatedRowSource = UpdateRowSource.OutputParameters;
+                oInsertCmd.UpdatedRowSource = UpdateRowSource.OutputParameters;
 
                 NumCalls++;
                 // OUTPUT inserted.Id returns the new row id, which AddJsonBlob uses to locate the
                 // row it updates.
-                int id2 = (int)oCmd2.ExecuteScalar();
-                if (id2 <= 0)
+                int referenceId = (int)oInsertCmd.ExecuteScalar();
+                if (referenceId <= 0)
                 {
                     Console.WriteLine("couldnt write into ModuleOnMachines table");
                 }
 
                 // Now write extra table info ( actually just an extra field)
-                oCmd2 = AddJsonBlob(mod, oCmd2, id2);
+                oInsertCmd = AddJsonBlob(mod, oInsertCmd, referenceId);
                 return;
 
             }
 
             // Module reference is already existing, need to update it with some new data
-            SqlCommand oCmd5 = new SqlCommand("UPDATE MODULESONMACHINES SET AvModuleExecutionTime = " + mod.AvModuleExecutionTime.ToString(CultureInfo.InvariantCulture) +
+            SqlCommand oUpdateCmd = new SqlCommand("UPDATE MODULESONMACHINES SET AvModuleExecutionTime = " + mod.AvModuleExecutionTime.ToString(CultureInfo.InvariantCulture) +
                                                                           ",StDevModuleExecutionTime = " + mod.StDevModuleExecutionTime.ToString(CultureInfo.InvariantCulture) +
                                                                           ",AvModuleProcessorTime = " + mod.AvModuleProcessorTm.ToString(CultureInfo.InvariantCulture) +
                                                                           ",AvModuleRamUseWS = " + mod.AvModuleRamUseWS.ToString() +
                                                                           ",AvModuleRamUsePB = " + mod.AvModuleRamUsePB.ToString() +
                                                  " WHERE Id = " + momInsert.ToString(), conn);
-            oCmd5.UpdatedRowSource = UpdateRowSource.OutputParameters;
+            oUpdateCmd.UpdatedRowSource = UpdateRowSource.OutputParameters;
 
             NumCalls++;
-            oCmd5.ExecuteScalar();
+            oUpdateCmd.ExecuteScalar();
 
 
             // On the update path the existing row id found above is used to write the JSON
             // context.
-            oCmd5 = AddJsonBlob(mod, oCmd5, momInsert);
+            oUpdateCmd = AddJsonBlob(mod, oUpdateCmd, momInsert);
 
         } // private void AddReferencesForModulesOnPC(cModule mod, int idInsert)
 
