@@ -125,10 +125,7 @@ namespace TelviNix
                 dbC?.Close();
             }
 
-            string respBody;
-
-            respBody = JsonConvert.SerializeObject(resp);
-            return new OkObjectResult(respBody);
+            return new OkObjectResult(JsonConvert.SerializeObject(resp));
         }
     }
 }

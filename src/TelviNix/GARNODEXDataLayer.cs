@@ -1275,8 +1275,7 @@ namespace TelviNix
             try
             {
                 // now update the ID in the Machine, and the references in ModulesOnMachine
-                int idInsert = 0;
-                idInsert = InsertPhysicalClientIntoMachineTable(PC);
+                int idInsert = InsertPhysicalClientIntoMachineTable(PC);
                 PC.ID = idInsert;
 
                 if (idInsert != 0)
@@ -1542,8 +1541,7 @@ namespace TelviNix
         {
             bool retVal = false;
 
-            List<NetAdapters>? theseAdapters = new List<NetAdapters>();
-            theseAdapters = JsonConvert.DeserializeObject<List<NetAdapters>>(myAdapters);
+            List<NetAdapters>? theseAdapters = JsonConvert.DeserializeObject<List<NetAdapters>>(myAdapters);
             if (theseAdapters == null || theseAdapters.Count == 0)
                 return retVal;
 
