@@ -21,9 +21,7 @@ namespace TelviNix
 
             dynamic? data = JsonConvert.DeserializeObject(requestBody);
 
-            var responseData = "";
-
-            return new OkObjectResult(responseData);
+            return new OkObjectResult("");
         }
     }
 }

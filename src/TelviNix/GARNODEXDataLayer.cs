@@ -137,12 +137,11 @@ namespace TelviNix
                                 {
                                     throw new Exception("Invalid JSON format");
                                 }
-                                JToken? data = token;
                                 // Machine and model names are lower-cased for comparison. A missing
                                 // model name becomes "unknown" and a missing size becomes 0.
                                 CachedModelItem cachedModelItem = new CachedModelItem(reader["MachineName"].ToString().ToLower(), DateTime.Parse(reader["LatestModelExpiry"].ToString()),
-                                                                                        data[nameof(CachedModelItem.ModelName)]?.ToString().ToLower() ?? "unknown",
-                                                                                        data[nameof(LoadedModelStats.SizeVram)]?.Value<long>() ?? 0);
+                                                                                        token[nameof(CachedModelItem.ModelName)]?.ToString().ToLower() ?? "unknown",
+                                                                                        token[nameof(LoadedModelStats.SizeVram)]?.Value<long>() ?? 0);
                                 items.Add(cachedModelItem);
                             }
                         }

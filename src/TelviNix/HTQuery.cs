@@ -230,18 +230,18 @@ namespace TelviNix
                     // match happens whenever one name is a prefix of the other, e.g. "abc" matches
                     // "abcdef" and "abcdef" matches "abc".
                     int Length = Math.Min(ModuleName.Length, AM.Length);
-                    bool IsItcomplete = true;
+                    bool IsPrefixMatch = true;
                     for (int Index = 0; Index < Length; Index++)
                     {
                         char Left = Char.ToLower(ModuleName[Index]);
                         char Right = Char.ToLower(AM[Index]);
                         if (Left != Right)
                         {
-                            IsItcomplete = false;
+                            IsPrefixMatch = false;
                             break;
                         }
                     }
-                    if (IsItcomplete)
+                    if (IsPrefixMatch)
                         return true;
                 }
             }
