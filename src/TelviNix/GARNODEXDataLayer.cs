@@ -1148,7 +1148,7 @@ namespace TelviNix
                 if (!System.Net.IPAddress.TryParse(ipToValidate, out _))
                     throw new FormatException("Invalid IP address format");
 
-                if (!int.TryParse(port, out int portNum) || portNum < 1 || portNum > 65535)
+                if (!int.TryParse(port, out int portNum) || portNum < 1 || portNum > System.Net.IPEndPoint.MaxPort)
                     throw new FormatException("Invalid port number");
 
                 SqlCommand oCmd = new SqlCommand("spUpdateMachineWSConnectionUsingID", conn);
