@@ -186,7 +186,7 @@ public static class BlobStore
     /// separator on the prefix stops a sibling such as "store2" from matching "store", and
     /// GetFullPath resolves ".." before the comparison.
     /// </summary>
-    private static string ResolveBlobPath(string storageDir, string name)
+    internal static string ResolveBlobPath(string storageDir, string name)
     {
         string baseDir = Path.GetFullPath(storageDir);
         string prefix = Path.EndsInDirectorySeparator(baseDir) ? baseDir : baseDir + Path.DirectorySeparatorChar;

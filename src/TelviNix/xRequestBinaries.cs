@@ -27,9 +27,9 @@ namespace TelviNix
             {
                 string requestBody = await new StreamReader(req.Body).ReadToEndAsync();
                 xReqBinRcvd = JsonConvert.DeserializeObject<xRequestBinaries_S>(requestBody);
-                string appBins = Path.GetFullPath(Path.Combine(gMasterAppCache, xReqBinRcvd.AppBinariesNeeded));
                 // Only files inside the master app cache are served.
-                if (appBins.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(gMasterAppCache)) + Path.DirectorySeparatorChar) && File.Exists(appBins))
+                string appBins = BlobStore.ResolveBlobPath(gMasterAppCache, xReqBinRcvd.AppBinariesNeeded);
+                if (appBins != null && File.Exists(appBins))
                 {
                     using BinaryReader binReader = new BinaryReader(new FileStream(appBins, FileMode.Open, FileAccess.Read));
                     long numOfBytes = new FileInfo(appBins).Length;
