@@ -199,7 +199,7 @@ namespace TelviNix
                     xr.MYCSEndpoint = req.Host.ToString();
                     xr.MYCCEndpoint = SelectedPC.WebSockEndpointServer;
                     xr = await DispatchWorktoGARNODEXConnsAsync(req, InternalCall, c, s, ConnsEndpoint, xc, SelectedPC, Track, intRoundTripStart, cancellationToken);
-                    if (xr == null || xr.ReturnCode != -1010 && xr.ReturnCode != -1011)
+                    if (xr == null || !IsLostClient(xr))
                         break;
 
                     DeleteLostClient(SelectedPC);
@@ -505,6 +505,14 @@ namespace TelviNix
             xc.PopulateBinaries = bPopulate;
         }
 
+        /// <summary>
+        /// Return codes -1010 and -1011 say the PC's connection was lost before it answered.
+        /// </summary>
+        private static bool IsLostClient(cExecuteResponse xr)
+        {
+            return xr.ReturnCode == -1010 || xr.ReturnCode == -1011;
+        }
+
         private static void DeleteLostClient(cRegistration_S SelectedPC)
         {
             // Delete node that caused error
@@ -799,7 +807,7 @@ namespace TelviNix
 
                                         // Process and write response; a lost client's last line is not written when
                                         // DoWork routes the call to another PC.
-                                        if (!(xr.EndOfResponse && (xr.ReturnCode == -1010 || xr.ReturnCode == -1011) && c.DbgForceClient == null))
+                                        if (!(xr.EndOfResponse && IsLostClient(xr) && c.DbgForceClient == null))
                                             await WriteResponseChunkAsync(req, InternalCall?.AggregatedCall, c, s, SelectedPC, Track, xr, intRoundTripStart);
                                         if (InternalCall != null)
                                         {
