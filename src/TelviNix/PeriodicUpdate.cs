@@ -120,25 +120,21 @@ namespace TelviNix
             MachineName = MachineName.ToUpper();
             if (machineHash != null)
             {
+                // The key check, the count check and the change all take one lock, so two reports
+                // can neither add the machine twice nor both drop the oldest record.
                 lock (_icollection.SyncRoot)
                 {
                     if (!machineHash.ContainsKey(MachineName))
                     {
                         machineHash.Add(MachineName, new List<ClientRuntimePerformance>());
                     }
-                }
-                if (RuntimeData != null)
-                {
-                    var myList = machineHash[MachineName];
-                    if (myList.Count >= 30)
+                    if (RuntimeData != null)
                     {
-                        lock (_icollection.SyncRoot)
+                        var myList = machineHash[MachineName];
+                        if (myList.Count >= 30)
                         {
                             myList.RemoveAt(0);
                         }
-                    }
-                    lock (_icollection.SyncRoot)
-                    {
                         myList.Add(RuntimeData);
                     }
                 }
