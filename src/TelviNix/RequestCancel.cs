@@ -53,15 +53,15 @@ namespace TelviNix
 
         private static async Task SendCancelToGARNODEXConns(xRequestCancel_S xReqCancelRcvd, string requestBody)
         {
-            var content = new StringContent(requestBody, System.Text.Encoding.UTF8, "application/json"); 
-            using var client = new HttpClient();
-            client.Timeout = TimeSpan.FromSeconds(60);
-
             // Only the configured connection servers are sent a cancel.
             if (!Init.WebSockEndPoints.GetEndpoints().Contains(xReqCancelRcvd.ConnectionInstance, StringComparer.OrdinalIgnoreCase))
             {
                 throw new ArgumentException("Unknown connection instance " + xReqCancelRcvd.ConnectionInstance);
             }
+            var content = new StringContent(requestBody, System.Text.Encoding.UTF8, "application/json"); 
+            using var client = new HttpClient();
+            client.Timeout = TimeSpan.FromSeconds(60);
+
             string url = "https://" + xReqCancelRcvd.ConnectionInstance + "/api/CancelRequest";
             using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
             using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
