@@ -626,10 +626,12 @@ namespace TelviNix
 
             private bool LessThan25PercBusy()
             {
-                int NumClients = PCCache.Count;
+                int NumClients;
                 int NumBusyClients = 0;
+                // The count is taken under the same lock as the busy machines it is compared with.
                 lock (PCCache)
                 {
+                    NumClients = PCCache.Count;
                     foreach (KeyValuePair<string, cRegistration_S> p in PCCache)
                     {
                         if (p.Value.OutstandingCalls >= 1)
